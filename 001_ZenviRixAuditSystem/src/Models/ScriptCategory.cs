@@ -1,0 +1,6 @@
+namespace ZenviRix.AuditSystem.Models;
+
+/// <summary>
+/// Script classes used to select which font slot applies.
+/// </summary>
+public enum ScriptCategory { EastAsia, Latin, HighAnsi, ComplexScript, Symbol, Neutral, CombiningMark }

@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using ZenviRix.AuditSystem.Models;
+
+namespace ZenviRix.AuditSystem.Views.RuleSections
+{
+    public partial class BodyAndTableRuleView : UserControl
+    {
+        /// <summary>
+        /// This view has no code-behind logic; the layout holds an empty grid.
+        /// </summary>
+        public BodyAndTableRuleView()
+        {
+            InitializeComponent();
+        }
+    }
+}
