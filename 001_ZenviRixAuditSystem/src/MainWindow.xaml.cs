@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using ZenviRix.AuditSystem.Dialogs;
 using ZenviRix.AuditSystem.Helpers;
 using ZenviRix.AuditSystem.Services;
 using ZenviRix.AuditSystem.ViewModels;
@@ -106,7 +107,7 @@ public partial class MainWindow : Window
         var leavingRuleSettings = _workflow.CurrentStep == MainWorkflowStep.RuleSettings &&
                                   targetStep != MainWorkflowStep.RuleSettings &&
                                   _ruleProfiles.HasUnsavedChanges;
-        if (leavingRuleSettings && _ruleSettingsView.ConfirmUnsavedChanges("离开审核规则页面") == MessageBoxResult.Cancel)
+        if (leavingRuleSettings && _ruleSettingsView.ConfirmUnsavedChanges("离开审核规则页面") == UnsavedRuleDecision.Cancel)
         {
             return false;
         }
@@ -292,7 +293,7 @@ public partial class MainWindow : Window
         }
 
         var choice = _ruleSettingsView.ConfirmUnsavedChanges("关闭程序");
-        if (choice == MessageBoxResult.Cancel)
+        if (choice == UnsavedRuleDecision.Cancel)
         {
             // Only Cancel keeps the window open; any other answer from the prompt lets the close
             // go ahead.

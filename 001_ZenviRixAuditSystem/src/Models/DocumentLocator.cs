@@ -86,10 +86,10 @@ public sealed class DocumentLocator
     public string FailureReason { get; set; } = string.Empty;
 
     /// <summary>
-    /// Only Exact and SameRun count as precise; any other confidence means the range may not point
+    /// Only Exact and High count as precise; any other confidence means the range may not point
     /// at the exact characters.
     /// </summary>
-    public bool IsPreciselyLocated => Confidence is LocationConfidence.Exact or LocationConfidence.SameRun;
+    public bool IsPreciselyLocated => Confidence is LocationConfidence.Exact or LocationConfidence.High;
 
     /// <summary>
     /// Builds a key that separates findings by part, node, image segment, character range and rule.

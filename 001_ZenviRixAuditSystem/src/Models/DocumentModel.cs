@@ -381,8 +381,8 @@ namespace ZenviRix.AuditSystem.Models
         /// </summary>
         public bool IsConfirmedFont => !IsWordDefaultFallback &&
                                        !HasSlotConflict &&
-                                       (ResolutionStatus == FontResolutionStatus.Direct ||
-                                        ResolutionStatus == FontResolutionStatus.Theme ||
+                                       (ResolutionStatus == FontResolutionStatus.Resolved ||
+                                        ResolutionStatus == FontResolutionStatus.ThemeResolved ||
                                         ResolutionStatus == FontResolutionStatus.Inherited);
 
         /// <summary>

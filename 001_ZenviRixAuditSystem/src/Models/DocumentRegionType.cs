@@ -8,5 +8,7 @@ public enum DocumentRegionType
     /// </summary>
     Body,
     TocRegion,
-    TocEntry
+    TocEntry,
+    TocField,
+    TocContentControl
 }

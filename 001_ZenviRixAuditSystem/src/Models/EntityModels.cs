@@ -10,10 +10,10 @@ public enum EntityCategory
     /// </summary>
     PostalAddress, CreditCode, IdentityCard, CertificateNumber, HonorAward, Patent,
     EnterprisePerformance, LogoText, DocumentAuthor, DocumentCompany, LastSavedBy,
-    TemplatePath, RevisionAuthor, CommentAuthor, CustomSensitiveTerm, OtherIdentityMarker
+    TemplatePath, RevisionAuthor, CommentAuthor, CustomSensitiveTerm, OtherIdentityMarker, OtherEntity
 }
 
-public enum EntityConfidence { Low, Medium, High }
+public enum EntityConfidence { None, Low, Medium, High }
 
 public enum EntityDetectionMode { Normal, Enhanced }
 

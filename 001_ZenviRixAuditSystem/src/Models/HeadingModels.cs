@@ -17,7 +17,10 @@ public enum HeadingParagraphClassification
     TableText,
     TocEntry,
     Caption,
-    UnknownHeadingCandidate
+    UnknownHeadingCandidate,
+    ExpatriateTitle,
+    ExpatriateAbstractHeading,
+    ExpatriateKeywordsHeading
 }
 
 public enum HeadingRecognitionSource

@@ -161,7 +161,7 @@ namespace ZenviRix.AuditSystem.Services
             var locatorService = documentIndex is null
                 ? null
                 : new IssueLocatorService(documentIndex);
-            var classificationLookup = TocRegionClassifier.ClassifyAll(body);
+            var classificationLookup = TocRegionClassifier.ClassifyAll(body, (body.Parent as Document)?.MainDocumentPart?.StyleDefinitionsPart?.Styles);
 
             for (var paragraphIndex = 0; paragraphIndex < paragraphs.Count; paragraphIndex++)
             {

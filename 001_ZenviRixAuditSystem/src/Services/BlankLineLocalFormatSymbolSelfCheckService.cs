@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using ZenviRix.AuditSystem.Models;
 using ZenviRix.AuditSystem.Word;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using V = DocumentFormat.OpenXml.Vml;

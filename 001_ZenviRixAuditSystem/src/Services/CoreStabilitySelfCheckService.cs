@@ -383,6 +383,22 @@ public static partial class CoreStabilitySelfCheckService
             issue.CurrentCondition)));
     }
 
+    /// <summary>
+    /// True when the action throws TException; any other exception is not caught.
+    /// </summary>
+    private static bool Throws<TException>(Action action) where TException : Exception
+    {
+        try
+        {
+            action();
+            return false;
+        }
+        catch (TException)
+        {
+            return true;
+        }
+    }
+
     private static string Hash(string filePath)
     {
         using var stream = File.OpenRead(filePath);
@@ -391,9 +407,3 @@ public static partial class CoreStabilitySelfCheckService
 
     private sealed record IssueSpec(int Start, int Length, string Message, string Expected = "", string Actual = "");
 }
-
-public sealed record CoreStabilitySelfCheckResult(
-    bool Success,
-    int PassedCount,
-    int TotalCount,
-    IReadOnlyList<string> Details);

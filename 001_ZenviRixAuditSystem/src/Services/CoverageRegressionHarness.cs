@@ -5,13 +5,13 @@ using ZenviRix.AuditSystem.Models;
 
 /// <summary>
 /// Per-run results for blank paragraphs in table cells; Classifications holds one list of kinds per
-/// cell, and ReportedPositions pairs each issue's row and cell span.
+/// cell, and ReportedPositions pairs each issue's cell index and paragraph index within the cell.
 /// </summary>
 internal sealed record TableCellBlankCoverageResult(
     IReadOnlyList<IReadOnlyList<BlankParagraphKind>> Classifications,
     IReadOnlyList<AuditIssue> Issues,
     IReadOnlyDictionary<string, string> NodeIdsByPosition,
-    IReadOnlyList<(int RowSpan, int CellSpan)> ReportedPositions);
+    IReadOnlyList<(int CellIndex, int CellParagraphIndex)> ReportedPositions);
 
 /// <summary>
 /// Kinds and issue counts for restart, explicit-continue and implicit-continue merged cells, with

@@ -250,7 +250,7 @@ public static class DocumentLocationSelfCheckService
                 exportIssues.Add(issue);
                 // The issue is still added to exportIssues. Its text is looked for later in the
                 // "未定位问题汇总" section of the output.
-                return result.Confidence == LocationConfidence.None
+                return result.Confidence == LocationConfidence.NotLocated
                     && !string.IsNullOrWhiteSpace(issue.LocationFailureReason);
             });
 

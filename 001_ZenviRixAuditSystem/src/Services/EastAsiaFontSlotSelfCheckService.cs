@@ -223,7 +223,7 @@ namespace ZenviRix.AuditSystem.Services
             Paragraph paragraph = document.MainDocumentPart!.Document!.Body!.Descendants<Paragraph>().First(item => item.InnerText.Contains(marker, StringComparison.Ordinal));
             var index = DocumentAuditIndexBuilder.Build(document);
             EffectiveFormattingResolver resolver = EffectiveFormattingResolver.GetOrCreate(document.MainDocumentPart!);
-            return resolver.ResolveVisibleCharacterFormatting(paragraph, index: index);
+            return resolver.ResolveVisibleCharacterFormatting(paragraph, documentIndex: index);
         }
 
         private static EffectiveRunFormatting ResolveFormatting(string sample, string marker)

@@ -268,7 +268,7 @@ public static class EffectiveFormattingResolverSelfCheckService
     }
 
     private static Paragraph StyledParagraph(string styleId, params Run[] runs) =>
-        new(new ParagraphProperties(new ParagraphStyleId { Val = styleId }), runs);
+        new(runs.Prepend<OpenXmlElement>(new ParagraphProperties(new ParagraphStyleId { Val = styleId })));
 
     private static Paragraph ParagraphWithSpacing(string text, string line, string rule)
     {
@@ -312,7 +312,7 @@ public static class EffectiveFormattingResolverSelfCheckService
             SpaceAfter = "0.00"
         };
         var result = new AuditRunResult();
-        BodyFormatAuditService.Audit(mainPart, body, rule, result);
+        BodyFormatAuditService.Audit(mainPart, body, rule, result, CancellationToken.None);
         return result;
     }
 
@@ -346,7 +346,7 @@ public static class EffectiveFormattingResolverSelfCheckService
 
         var rule = new TableRuleSettings { CheckFontSize = checkFontSize, FontSize = "四号" };
         var result = new AuditRunResult();
-        TableFormatAuditService.Audit(mainPart, body, rule, result);
+        TableFormatAuditService.Audit(mainPart, body, rule, result, CancellationToken.None);
         return result;
     }
 

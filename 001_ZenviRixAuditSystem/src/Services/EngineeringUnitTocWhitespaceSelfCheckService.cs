@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using ZenviRix.AuditSystem.Models;
-using ZenviRix.EntityRecognition.Core.Models;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -45,9 +44,9 @@ public static class EngineeringUnitTocWhitespaceSelfCheckService
         // The first bundle stays open until Run returns because the resolved characters and issue
         // lists below are read from its index and body.
         using var bundle = AuditSample(sample);
-        var correctCharacters = bundle.Resolver.ResolveVisibleCharacterFormatting(FindParagraph(bundle.Body, "3m³全部宋体"), index: bundle.Index);
+        var correctCharacters = bundle.Resolver.ResolveVisibleCharacterFormatting(FindParagraph(bundle.Body, "3m³全部宋体"), documentIndex: bundle.Index);
         var correctSuperscript = correctCharacters.Single(item => item.Character == "³");
-        var styleCharacters = bundle.Resolver.ResolveVisibleCharacterFormatting(FindParagraph(bundle.Body, "cm³字符样式"), index: bundle.Index);
+        var styleCharacters = bundle.Resolver.ResolveVisibleCharacterFormatting(FindParagraph(bundle.Body, "cm³字符样式"), documentIndex: bundle.Index);
 
         Assert("工程单位", "3m³连续范围能够识别", () => EngineeringUnitFormattingService.FindRanges("3m³").Single().Text == "3m³");
         Assert("工程单位", "m²和m³均能够识别", () => EngineeringUnitFormattingService.FindRanges("m² m³").Count == 2);
@@ -198,7 +197,7 @@ public static class EngineeringUnitTocWhitespaceSelfCheckService
         mainPart.Document = new DocumentFormat.OpenXml.Wordprocessing.Document(body);
         var index = DocumentAuditIndexBuilder.Build(document);
         var resolver = EffectiveFormattingResolver.GetOrCreate(mainPart);
-        var resolved = resolver.ResolveVisibleCharacterFormatting(paragraph, index: index).Single();
+        var resolved = resolver.ResolveVisibleCharacterFormatting(paragraph, documentIndex: index).Single();
         var result = new AuditRunResult();
         TableFormatAuditService.Audit(mainPart, body, new TableRuleSettings { CheckFontName = true, FontName = "宋体" }, result, System.Threading.CancellationToken.None, index, false);
         // The check passes only if the fallback font is marked unconfirmed and the table audit
@@ -227,7 +226,7 @@ public static class EngineeringUnitTocWhitespaceSelfCheckService
     private static bool AllCharactersUseFont(AuditBundle bundle, string text, string font)
     {
         var paragraph = FindParagraph(bundle.Body, text);
-        var resolved = bundle.Resolver.ResolveVisibleCharacterFormatting(paragraph, index: bundle.Index);
+        var resolved = bundle.Resolver.ResolveVisibleCharacterFormatting(paragraph, documentIndex: bundle.Index);
         return resolved.All(item => EffectiveFormattingResolver.FontNamesEqual(item.FontName, font));
     }
 

@@ -109,7 +109,7 @@ public static class EntityCheckboxLibraryLinkageSelfCheckService
         var index = DocumentAuditIndexBuilder.Build(document);
         var scan = new CharacterClassificationService().Scan(index, new OtherRuleSettings());
         using var service = new EntityDetectionService();
-        return service.DetectAsync(scan, settings).GetAwaiter().GetResult();
+        return service.DetectAsync(scan, settings, null, CancellationToken.None).GetAwaiter().GetResult();
     }
 
     private static bool IsEntityIssue(AuditIssue issue)

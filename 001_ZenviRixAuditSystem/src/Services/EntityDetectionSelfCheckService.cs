@@ -1,4 +1,5 @@
 using ZenviRix.AuditSystem.Models;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using System.IO;
@@ -79,7 +80,7 @@ public static class EntityDetectionSelfCheckService
             {
                 DocumentAuditIndex index = DocumentAuditIndexBuilder.Build(document, CancellationToken.None);
                 scan = new CharacterClassificationService().Scan(index, rules.Other, CancellationToken.None);
-                baseResult = new EntityDetectionService().DetectAsync(scan, rules.Entity, token: CancellationToken.None).GetAwaiter().GetResult();
+                baseResult = new EntityDetectionService().DetectAsync(scan, rules.Entity, null, CancellationToken.None).GetAwaiter().GetResult();
                 metadata = DocumentIdentityMetadataAuditService.Detect(document, document.MainDocumentPart, rules.Entity);
                 revisions = RevisionTraceAuditService.Detect(document, index, rules.Entity);
                 embedded = EmbeddedObjectIdentityAuditService.Detect(document, rules.Entity);
@@ -195,7 +196,7 @@ public static class EntityDetectionSelfCheckService
             AuditRuleSet enhancedRules = CreateRules(EntityDetectionMode.Enhanced, outputDirectory);
             // Reuses the same scan with Enhanced mode. Only the rule settings differ, so
             // medium-confidence issues appear here but not in the normal run checked by 42.
-            EntityDetectionResult enhancedResult = new EntityDetectionService().DetectAsync(scan, enhancedRules.Entity, token: CancellationToken.None).GetAwaiter().GetResult();
+            EntityDetectionResult enhancedResult = new EntityDetectionService().DetectAsync(scan, enhancedRules.Entity, null, CancellationToken.None).GetAwaiter().GetResult();
             AuditRunResult enhancedRun = new();
             EntityDetectionService.AppendIssues(enhancedResult, enhancedRun, enhancedRules.Entity);
             Check("43. 增强核查报告疑似实体", enhancedRun.Issues.Any(issue => issue.DetectionConfidence.GetValueOrDefault() == EntityConfidence.Medium && issue.Message.Contains("建议人工核查", StringComparison.Ordinal)));
@@ -204,7 +205,7 @@ public static class EntityDetectionSelfCheckService
             // Detection is expected to fall back to the dictionary and still return entities.
             enhancedRules.Entity.EnableLocalModel = true;
             enhancedRules.Entity.ModelDirectory = Path.Combine(outputDirectory, "missing-model");
-            EntityDetectionResult fallback = new EntityDetectionService().DetectAsync(scan, enhancedRules.Entity, token: CancellationToken.None).GetAwaiter().GetResult();
+            EntityDetectionResult fallback = new EntityDetectionService().DetectAsync(scan, enhancedRules.Entity, null, CancellationToken.None).GetAwaiter().GetResult();
             Check("44. 模型缺失安全回退", fallback.UsedDictionaryFallback &&
                 !fallback.ModelInfo.IsAvailable &&
                 fallback.Entities.Count > 0);
@@ -215,7 +216,7 @@ public static class EntityDetectionSelfCheckService
             try
             {
                 using EntityDetectionService service = new(modelProvider: new ThrowingModelProvider());
-                _ = service.DetectAsync(scan, enhancedRules.Entity, token: CancellationToken.None).GetAwaiter().GetResult();
+                _ = service.DetectAsync(scan, enhancedRules.Entity, null, CancellationToken.None).GetAwaiter().GetResult();
                 modelFailureRaised = false;
             }
             catch (EntityRecognitionResourceException)
@@ -245,7 +246,7 @@ public static class EntityDetectionSelfCheckService
             List<string> fingerprints = [];
             for (int i = 0; i < 5; i++)
             {
-                EntityDetectionResult repeated = new EntityDetectionService().DetectAsync(scan, rules.Entity, token: CancellationToken.None).GetAwaiter().GetResult();
+                EntityDetectionResult repeated = new EntityDetectionService().DetectAsync(scan, rules.Entity, null, CancellationToken.None).GetAwaiter().GetResult();
                 fingerprints.Add(Fingerprint(repeated));
             }
             Check("48. 同一文档连续5次结果一致", fingerprints.Distinct(StringComparer.Ordinal).Count() == 1);
@@ -256,7 +257,7 @@ public static class EntityDetectionSelfCheckService
             // This mutates the shared rules object. The repeat-run fingerprints above are taken
             // first, and the full audit below runs with this extra term present.
             rules.Entity.CustomTermsText += Environment.NewLine + secretSample;
-            _ = new EntityDetectionService().DetectAsync(scan, rules.Entity, token: CancellationToken.None).GetAwaiter().GetResult();
+            _ = new EntityDetectionService().DetectAsync(scan, rules.Entity, null, CancellationToken.None).GetAwaiter().GetResult();
             string delta = ReadLogDelta(logOffset);
             Check("49. 日志不记录完整敏感原文", !delta.Contains(secretSample, StringComparison.Ordinal));
             AuditRunResult identityRun = new WordAuditEngine().RunAsync(samplePath, rules).GetAwaiter().GetResult();

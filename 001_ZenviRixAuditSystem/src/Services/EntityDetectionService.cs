@@ -370,7 +370,7 @@ public sealed class EntityDetectionService : IDisposable
             .Select(item => ApplyPostProcessing(candidatesById[item.CandidateId], item, scan.DocumentIndex))
             .ToArray();
         var effectiveEntities = postProcessed.Accepted
-            .Where(item => item.Decision == EntityDecision.Detected &&
+            .Where(item => item.Decision == EntityDecision.Accepted &&
                            candidatesById.ContainsKey(item.CandidateId))
             .Select(item => ApplyPostProcessing(candidatesById[item.CandidateId], item, scan.DocumentIndex))
             .ToArray();
@@ -382,7 +382,7 @@ public sealed class EntityDetectionService : IDisposable
         // Filtered entities come from Processed rather than Accepted, because generic rejections
         // are never accepted.
         var filteredEntities = postProcessed.Processed
-            .Where(item => item.Decision == EntityDecision.RejectedGeneric &&
+            .Where(item => item.Decision == EntityDecision.Rejected &&
                            candidatesById.ContainsKey(item.CandidateId))
             .Select(item => new FilteredEntity
             {
@@ -547,7 +547,7 @@ public sealed class EntityDetectionService : IDisposable
                 RuleId = entity.MatchedRuleId,
                 IssueCode = entity.MatchedRuleId + "_DETECTED",
                 Category = "暗标与身份信息",
-                Severity = needsReview ? AuditIssueSeverity.Suggestion : AuditIssueSeverity.Prohibited,
+                Severity = needsReview ? AuditIssueSeverity.Tip : AuditIssueSeverity.Serious,
                 Location = BuildLocation(entity),
                 Message = message,
                 Expected = head ? "按需检查岗位名称" : "不包含可识别投标人身份的信息",
@@ -1089,13 +1089,13 @@ public sealed class EntityDetectionService : IDisposable
                     EntityCandidateType.AdministrativeDivision,
                 EntityCategory.Location => EntityCandidateType.Location,
                 EntityCategory.Facility => EntityCandidateType.Facility,
-                _ => EntityCandidateType.Unknown
+                _ => EntityCandidateType.Other
             },
             Confidence = entity.Confidence switch
             {
                 EntityConfidence.Medium => EntityCandidateConfidence.Medium,
                 EntityConfidence.High => EntityCandidateConfidence.High,
-                _ => EntityCandidateConfidence.None
+                _ => EntityCandidateConfidence.Low
             },
             CharacterStart = entity.CharacterStart,
             CharacterLength = entity.CharacterLength,

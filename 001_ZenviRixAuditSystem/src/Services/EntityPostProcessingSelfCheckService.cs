@@ -68,7 +68,7 @@ public static class EntityPostProcessingSelfCheckService
             Check("工程普通名词过滤 " + term, Candidate(term, EntityCandidateType.Location) == null, isFalsePositive: true);
         foreach (var org in new[] { "建设单位", "环保管理小组", "居委会", "社区居委会", "政府", "派出所" })
             Check("机构泛称过滤 " + org, Candidate(org, EntityCandidateType.Organization) == null, isFalsePositive: true);
-        Check("完整公司名称保留", Candidate("安徽XX建设工程有限公司", EntityCandidateType.Company)?.FinalConfidence == EntityFinalConfidence.High, isFalseNegative: true);
+        Check("完整公司名称保留", Candidate("安徽XX建设工程有限公司", EntityCandidateType.CompanyFullName)?.FinalConfidence == EntityFinalConfidence.High, isFalseNegative: true);
         Check("具体居民委员会保留", Candidate("凤羽街道XX社区居民委员会", EntityCandidateType.Organization)?.FinalConfidence == EntityFinalConfidence.High, isFalseNegative: true);
         Check("具体派出所保留", Candidate("XX公安局XX派出所", EntityCandidateType.Organization)?.FinalConfidence == EntityFinalConfidence.High, isFalseNegative: true);
         Check("地点专名保留", Candidate("阳光花园小区", EntityCandidateType.Location)?.FinalConfidence == EntityFinalConfidence.High, isFalseNegative: true);
@@ -113,7 +113,7 @@ public static class EntityPostProcessingSelfCheckService
         // Single throws unless exactly one diagnostic comes back for this one candidate, and that
         // aborts the whole self-check before the report is written.
         var diagnostic = diagnosticResult.Diagnostics.Single();
-        Check("候选诊断证据完整", diagnostic.RawText == "监控分区" && diagnostic.CorrectedText == "监控分区" && diagnostic.GenericMatched && diagnostic.FinalConfidence == EntityFinalConfidence.Unclear && diagnostic.RejectReason == "ConstructionFunctionalArea");
+        Check("候选诊断证据完整", diagnostic.RawText == "监控分区" && diagnostic.CorrectedText == "监控分区" && diagnostic.GenericMatched && diagnostic.FinalConfidence == EntityFinalConfidence.Rejected && diagnostic.RejectReason == "ConstructionFunctionalArea");
 
         // A Word integration exception is turned into one failed check plus a sanitized message in
         // the details, so the report is still written.

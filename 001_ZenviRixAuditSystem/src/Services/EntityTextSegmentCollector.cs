@@ -79,8 +79,6 @@ public static class EntityTextSegmentCollector
                 node,
                 characterStart: -1,
                 characterLength: 0,
-                anchorText: null,
-                locatorId: null,
                 confidence: LocationConfidence.Exact),
             PageIndex = null,
             TableIndex = node.TableIndex < 0 ? null : node.TableIndex,

@@ -29,7 +29,7 @@ namespace ZenviRix.AuditSystem.Services
                 RuleId = ruleId,
                 IssueCode = ruleId,
                 Category = ResolveCategory(ruleId),
-                Severity = high ? AuditIssueSeverity.Error : AuditIssueSeverity.Warning,
+                Severity = high ? AuditIssueSeverity.Serious : AuditIssueSeverity.Format,
                 Location = BuildLocation(sourceType, location),
                 Message = high
                     ? $"发现可能暴露投标人身份的{entityName}“{text}”。"

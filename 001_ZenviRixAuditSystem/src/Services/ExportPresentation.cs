@@ -45,13 +45,13 @@ internal static class ExportPresentation
     }
 
     /// <summary>
-    /// An issue counts as unlocated when its confidence is Unavailable or None, or when its target
+    /// An issue counts as unlocated when its confidence is NotLocated, or when its target
     /// or locator element type is a whole "Document" or "Section", compared case-insensitively. A
     /// null Locator simply fails those two checks.
     /// </summary>
     public static bool IsUnlocatedForOutput(AuditIssue issue)
     {
-        return issue.Confidence is LocationConfidence.Unavailable or LocationConfidence.None ||
+        return issue.Confidence is LocationConfidence.NotLocated ||
                string.Equals(issue.TargetType, "Document", StringComparison.OrdinalIgnoreCase) ||
                string.Equals(issue.TargetType, "Section", StringComparison.OrdinalIgnoreCase) ||
                string.Equals(issue.Locator?.ElementType, "Document", StringComparison.OrdinalIgnoreCase) ||

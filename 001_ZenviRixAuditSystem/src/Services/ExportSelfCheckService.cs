@@ -251,8 +251,7 @@ public static class ExportSelfCheckService
             var switchedDirectory = Path.Combine(root, "切换输出目录");
             // This directory is never created here, so success also requires the export itself to
             // create it.
-            var switchingRequest = CreateRequest(result, switchedDirectory, false, true, false, false);
-            switchingRequest.WordSummaryFileName = "自定义联调汇总.docx";
+            var switchingRequest = CreateRequest(result, switchedDirectory, false, true, false, false, wordFileName: "自定义联调汇总.docx");
             var switchingResult = new ResultExportCoordinator().ExportAsync(switchingRequest).GetAwaiter().GetResult();
             var switchedSummary = switchingResult.Find(ExportFileKind.WordSummary);
             var switchedWork = switchingResult.Succeeded &&
@@ -260,8 +259,7 @@ public static class ExportSelfCheckService
             var switchedName = string.Equals(switchedSummary?.FileName, "自定义联调汇总.docx", StringComparison.Ordinal);
             // `useSourceDirectory` is set, so `switchedDirectory` must be ignored and the Excel
             // file must land next to the source document.
-            var sourceRequest = CreateRequest(result, switchedDirectory, false, false, true, true);
-            sourceRequest.ExcelSummaryFileName = "默认原目录联调.xlsx";
+            var sourceRequest = CreateRequest(result, switchedDirectory, false, false, true, true, excelFileName: "默认原目录联调.xlsx");
             var sourceResult = new ResultExportCoordinator().ExportAsync(sourceRequest).GetAwaiter().GetResult();
             var sourceDirectory = Path.GetDirectoryName(sourcePath);
             var defaultSourceWork = string.Equals(

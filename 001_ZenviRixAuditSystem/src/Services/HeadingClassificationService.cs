@@ -100,10 +100,10 @@ public sealed class HeadingClassificationService
         }
 
         // With no enabled source, a heading-like style name or a short numbered text (1 to 80
-        // characters) yields Uncertain at level 0 rather than a guessed level.
+        // characters) yields UnknownHeadingCandidate at level 0 rather than a guessed level.
         var headingLike = IsHeadingLikeStyle(styleId, styleName) || (text.Length is > 0 and <= 80 && InferPatternLevel(text) != null);
-        return Result(headingLike ? HeadingParagraphClassification.Uncertain : HeadingParagraphClassification.Body, 0,
-            headingLike ? HeadingRecognitionSource.Heuristic : HeadingRecognitionSource.None,
+        return Result(headingLike ? HeadingParagraphClassification.UnknownHeadingCandidate : HeadingParagraphClassification.Body, 0,
+            headingLike ? HeadingRecognitionSource.FormattingHint : HeadingRecognitionSource.None,
             headingLike ? "存在标题样式/编号特征但尚未映射" : "普通正文", styleId, styleName, outline, numbering);
     }
 

@@ -31,7 +31,7 @@ internal static class ImageOcrContactCandidateFilter
         // Only image-sourced number candidates are screened; every other candidate passes
         // unchanged.
         if (!ImageOcrIdentityIssueSupport.IsImage(candidate.SourceType) ||
-            candidate.ContactType != ContactContentType.Number)
+            candidate.ContactType != ContactEntityKind.MobilePhone)
         {
             return false;
         }

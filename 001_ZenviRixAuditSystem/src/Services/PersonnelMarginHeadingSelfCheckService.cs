@@ -75,7 +75,7 @@ public static class PersonnelMarginHeadingSelfCheckService
                 var roleSettings = CloneEntitySettings(rules.Entity);
                 roleSettings.CheckPersonRoles = true;
                 roleEntities = new EntityDetectionService().DetectAsync(scan, roleSettings, null, CancellationToken.None).GetAwaiter().GetResult();
-                BodyFormatAuditService.Audit(main, body, rules.Body, bodyIssues, CancellationToken.None, index, headingRules: rules.Heading);
+                BodyFormatAuditService.Audit(main, body, rules.Body, bodyIssues, CancellationToken.None, index, headingSettings: rules.Heading);
                 PageLayoutAuditService.Audit(body, rules.Page, pageIssues, index);
                 HeadingFormatAuditService.Audit(main, body, rules.Heading, headingIssues, CancellationToken.None, index);
                 sections = SectionLayoutResolver.Resolve(body, index);
@@ -198,7 +198,7 @@ public static class PersonnelMarginHeadingSelfCheckService
             // Issues with an empty NodeId are left out, because grouping them would pair unrelated
             // paragraphs.
             Assert("稳定性", "不新增标题正文重复问题", () => !lastRun!.Issues.GroupBy(issue => issue.NodeId).Any(group => group.Key.Length > 0 && group.Any(issue => issue.Category == "标题格式") && group.Any(issue => issue.Category == "正文格式")));
-            Assert("稳定性", "所有问题Locator有效", () => lastRun!.Issues.All(issue => issue.Locator is not null && issue.Confidence != LocatorConfidence.None));
+            Assert("稳定性", "所有问题Locator有效", () => lastRun!.Issues.All(issue => issue.Locator is not null && issue.Confidence != LocationConfidence.NotLocated));
         }
         catch (Exception exception)
         {

@@ -65,9 +65,9 @@ public static class PersonnelRoleDictionary
         return !string.IsNullOrWhiteSpace(value) && (RoleSet.Contains(value.Trim()) || NonPersonTerms.Contains(value.Trim()));
     }
 
-    public static IReadOnlyList<(int Start, int Length, string Role)> FindMatches(string text)
+    public static IReadOnlyList<(int RoleStart, int RoleLength, string Role)> FindMatches(string text)
     {
-        var matches = new List<(int Start, int Length, string Role)>();
+        var matches = new List<(int RoleStart, int RoleLength, string Role)>();
         var occupied = new bool[text.Length];
         // Longer roles claim their characters first, so "项目副经理" wins over "负责人" or shorter
         // overlaps inside it; any later match touching an occupied character is dropped.
@@ -99,6 +99,6 @@ public static class PersonnelRoleDictionary
         }
 
         // Results come out in text order, not in the length order they were found in.
-        return matches.OrderBy(item => item.Start).ToArray();
+        return matches.OrderBy(item => item.RoleStart).ToArray();
     }
 }

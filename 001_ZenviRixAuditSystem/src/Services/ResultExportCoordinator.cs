@@ -60,8 +60,8 @@ public sealed class ResultExportCoordinator : IResultExportService
 
     public async Task<ExportResult> ExportAsync(
         ExportRequest request,
-        IProgress<ExportProgressInfo>? progress,
-        CancellationToken cancellationToken)
+        IProgress<ExportProgressInfo>? progress = null,
+        CancellationToken cancellationToken = default)
     {
         System.ArgumentNullException.ThrowIfNull(request);
         // Validation runs before any directory is resolved or created, so a rejected request

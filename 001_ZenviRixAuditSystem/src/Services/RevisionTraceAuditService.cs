@@ -102,7 +102,7 @@ public static class RevisionTraceAuditService {
             SourcePart = node?.SourcePart ?? "Revision",
             NodeId = node?.NodeId ?? "REVISION|" + revision.GetHashCode(),
             Locator = node == null ? DocumentLocator("Revision", ruleId, type) : index.CreateLocator(node, start, length, ruleId,
-                ruleId + "_DETECTED", start >= 0 ? LocationConfidence.Exact : LocationConfidence.Approximate),
+                ruleId + "_DETECTED", start >= 0 ? LocationConfidence.Exact : LocationConfidence.Medium),
             Confidence = EntityConfidence.High,
             DetectionSource = "WordRevisionTrace:" + type,
             MatchedRuleId = ruleId,

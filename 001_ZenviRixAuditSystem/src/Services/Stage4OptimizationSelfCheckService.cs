@@ -210,7 +210,7 @@ public static class Stage4OptimizationSelfCheckService
             result.Issues.Add(new AuditIssue
             {
                 Sequence = index,
-                Severity = index <= 3 ? AuditIssueSeverity.Error : index <= 11 ? AuditIssueSeverity.Warning : AuditIssueSeverity.Suggestion,
+                Severity = index <= 3 ? AuditIssueSeverity.Serious : index <= 11 ? AuditIssueSeverity.Format : AuditIssueSeverity.Tip,
                 Category = index % 2 == 0 ? "正文格式" : "基本要求",
                 Message = $"合成问题{index}",
                 Location = $"第{index}段",

@@ -98,7 +98,7 @@ public static class SuperscriptEffectiveFontSelfCheckService
             Assert("字体槽位冲突进入低可信度且不生成确定性问题", () =>
             {
                 var item = Character(bundle, "³槽位冲突", "³");
-                return item.HasSlotConflict && !item.IsConfirmedFont && item.Confidence == FormattingConfidence.Low && !HasIssue(bundle, "³槽位冲突");
+                return item.HasSlotConflict && !item.IsConfirmedFont && item.Confidence == EffectiveFontConfidence.Low && !HasIssue(bundle, "³槽位冲突");
             });
             Assert("上标错误只高亮异常字符而非整个单元格", () =>
             {
@@ -188,10 +188,10 @@ public static class SuperscriptEffectiveFontSelfCheckService
         var index = DocumentAuditIndexBuilder.Build(document);
         // This in-memory document has no styles part and no theme part. Its only font source is
         // therefore Word's built-in fallback, which must stay low confidence and unconfirmed.
-        var resolved = EffectiveFormattingResolver.GetOrCreate(main).ResolveVisibleCharacterFormatting(paragraph, index: index).Single();
+        var resolved = EffectiveFormattingResolver.GetOrCreate(main).ResolveVisibleCharacterFormatting(paragraph, documentIndex: index).Single();
         var result = new AuditRunResult();
         TableFormatAuditService.Audit(main, body, new TableRuleSettings { CheckFontName = true, FontName = "宋体" }, result, default, index);
-        return resolved.IsWordDefaultFallback && !resolved.IsConfirmedFont && resolved.Confidence == FormattingConfidence.Low && result.Issues.Count == 0;
+        return resolved.IsWordDefaultFallback && !resolved.IsConfirmedFont && resolved.Confidence == EffectiveFontConfidence.Low && result.Issues.Count == 0;
     }
 
     /// <summary>
@@ -204,7 +204,7 @@ public static class SuperscriptEffectiveFontSelfCheckService
     /// paragraph's text must be unique. If none matches, First throws, and Assert records that as a
     /// failure.
     /// </summary>
-    private static IReadOnlyList<ResolvedVisibleCharacterFormatting> Characters(AuditBundle bundle, string paragraphText) => bundle.Resolver.ResolveVisibleCharacterFormatting(bundle.Body.Descendants<Paragraph>().First(item => string.Concat(item.Descendants<Text>().Select(text => text.Text)) == paragraphText), index: bundle.Index);
+    private static IReadOnlyList<ResolvedVisibleCharacterFormatting> Characters(AuditBundle bundle, string paragraphText) => bundle.Resolver.ResolveVisibleCharacterFormatting(bundle.Body.Descendants<Paragraph>().First(item => string.Concat(item.Descendants<Text>().Select(text => text.Text)) == paragraphText), documentIndex: bundle.Index);
     private static AuditIssue? FindIssue(AuditBundle bundle, string source, string highlight) => bundle.TableIssues.FirstOrDefault(issue => issue.SourceText.Contains(source, StringComparison.Ordinal) && issue.HighlightText == highlight);
     private static bool HasIssue(AuditBundle bundle, string source) => bundle.TableIssues.Any(issue => issue.SourceText.Contains(source, StringComparison.Ordinal));
     /// <summary>

@@ -160,7 +160,7 @@ public static class TableFormatAuditService
         for (var index = 0; index < paragraphs.Count; index++)
         {
             var paragraph = paragraphs[index];
-            var characters = themeFontResolver.ResolveVisibleCharacterFormatting(paragraph, index: documentIndex);
+            var characters = themeFontResolver.ResolveVisibleCharacterFormatting(paragraph, documentIndex: documentIndex);
             if (characters.Count == 0)
             {
                 continue;
@@ -231,7 +231,7 @@ public static class TableFormatAuditService
         for (var index = 0; index < paragraphs.Count; index++)
         {
             var paragraph = paragraphs[index];
-            var characters = formattingResolver.ResolveVisibleCharacterFormatting(paragraph, index: documentIndex);
+            var characters = formattingResolver.ResolveVisibleCharacterFormatting(paragraph, documentIndex: documentIndex);
             if (characters.Count == 0)
             {
                 continue;
@@ -328,7 +328,7 @@ public static class TableFormatAuditService
         for (var index = 0; index < paragraphs.Count; index++)
         {
             var paragraph = paragraphs[index];
-            var characters = formattingResolver.ResolveVisibleCharacterFormatting(paragraph, index: documentIndex);
+            var characters = formattingResolver.ResolveVisibleCharacterFormatting(paragraph, documentIndex: documentIndex);
             if (characters.Count == 0)
             {
                 continue;

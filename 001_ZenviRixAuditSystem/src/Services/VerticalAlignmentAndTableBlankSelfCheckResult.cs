@@ -5,7 +5,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using TableCell = DocumentFormat.OpenXml.Wordprocessing.TableCell;
 using TableRow = DocumentFormat.OpenXml.Wordprocessing.TableRow;
-using ZenviRix.AuditSystem.Utils;
 using ZenviRix.EntityRecognition.Core;
 
 namespace ZenviRix.AuditSystem.Services;

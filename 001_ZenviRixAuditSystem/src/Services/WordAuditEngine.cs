@@ -29,8 +29,8 @@ public sealed class WordAuditEngine
     public Task<AuditRunResult> RunAsync(
         string filePath,
         AuditRuleSet rules,
-        IProgress<AuditProgressInfo>? progress,
-        CancellationToken cancellationToken)
+        IProgress<AuditProgressInfo>? progress = null,
+        CancellationToken cancellationToken = default)
     {
         // Normalize the rule set on the caller's thread, before Task.Run. Every audit service and
         // detector started later reads the normalized values, so none of them sees a half-adjusted
@@ -728,11 +728,11 @@ public sealed class WordAuditEngine
 
     private static void ApplyLocatorStatistics(AuditRunResult result)
     {
-        // Only exact and near matches count as located. Every other confidence level counts as not
-        // located.
+        // Only exact and high-confidence matches count as located. Every other confidence level
+        // counts as not located.
         var located = result.Issues.Count(issue =>
             issue.Confidence is LocationConfidence.Exact
-                or LocationConfidence.NearMatch);
+                or LocationConfidence.High);
         var notLocated = result.Issues.Count - located;
         result.Statistics.LocatedIssueCount = located;
         result.Statistics.NotLocatedIssueCount = notLocated;

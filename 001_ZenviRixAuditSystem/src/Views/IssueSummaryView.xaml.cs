@@ -169,10 +169,10 @@ public partial class IssueSummaryView : UserControl
     private void UpdateSummaryCounts(IEnumerable<AuditIssue> issues)
     {
         var issueList = issues.ToList();
-        // The total card counts Unlocated, ReviewRequired and Low confidence as "unlocated". The
+        // The total card counts NotLocated and Low confidence as "unlocated". The
         // separate unlocated card uses ExportPresentation.IsUnlocatedForOutput instead, so the two
         // numbers can differ.
-        int unlocated = issueList.Count(issue => issue.Confidence is LocationConfidence.Unlocated or LocationConfidence.ReviewRequired or LocationConfidence.Low);
+        int unlocated = issueList.Count(issue => issue.Confidence is LocationConfidence.NotLocated or LocationConfidence.Low);
         TotalIssueCountTextBlock.Text = unlocated > 0
             ? $"{issueList.Count}（未定位{unlocated}）"
             : issueList.Count.ToString();
