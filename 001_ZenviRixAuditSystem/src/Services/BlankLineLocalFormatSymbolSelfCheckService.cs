@@ -9,7 +9,7 @@ using V = DocumentFormat.OpenXml.Vml;
 
 namespace ZenviRix.AuditSystem.Services;
 
-public static class BlankLineLocalFormatSymbolSelfCheckService
+public static partial class BlankLineLocalFormatSymbolSelfCheckService
 {
     private sealed class AuditBundle : IDisposable
     {
