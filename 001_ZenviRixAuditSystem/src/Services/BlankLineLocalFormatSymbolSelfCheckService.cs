@@ -9,8 +9,147 @@ using V = DocumentFormat.OpenXml.Vml;
 
 namespace ZenviRix.AuditSystem.Services;
 
-public static partial class BlankLineLocalFormatSymbolSelfCheckService
+public static class BlankLineLocalFormatSymbolSelfCheckService
 {
+    private const int ExpectedCount = 47;
+
+    public static BlankLineLocalFormatSymbolSelfCheckResult Run(string diagnosticsDirectory)
+    {
+        var details = new List<string>();
+        var passed = 0;
+        void Assert(string group, string name, Func<bool> assertion)
+        {
+            bool result;
+            // A throwing assertion counts as failed and records the exception, so the remaining
+            // checks still run.
+            try { result = assertion(); } catch (Exception exception) { details.Add($"{details.Count + 1}. [{group}] {name}：失败（{exception.GetType().Name}: {exception.Message}）"); return; }
+            details.Add($"{details.Count + 1}. [{group}] {name}：{(result ? "通过" : "失败")}");
+            if (result) passed++;
+        }
+
+        // A millisecond timestamp gives each run its own folder, so earlier samples and reports
+        // are never overwritten.
+        var directory = Path.Combine(diagnosticsDirectory, "BlankLineLocalFormatSymbol_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
+        Directory.CreateDirectory(directory);
+        var sample = Path.Combine(directory, "BlankLineLocalFormatSymbolSample.docx");
+        var report = Path.Combine(directory, "SelfCheckReport.txt");
+        CreateSampleDocument(sample);
+        var originalHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(sample)));
+
+        var signatures = new List<string>();
+        var repeatedIssueCounts = new List<int>();
+        AuditRunResult exportAudit;
+        using (var bundle = AuditSample(sample))
+        {
+            var resolver = EffectiveFormattingResolver.GetOrCreate(bundle.MainPart);
+            IEnumerable<AuditIssue> IssuesOf(List<AuditIssue> issues, string sourceText) => issues.Where(issue => issue.SourceText == sourceText);
+            bool OnlyCharacter(List<AuditIssue> issues, string sourceText, string character, int start) =>
+                IssuesOf(issues, sourceText).ToList() is [{ } single] && single.OriginalCharacter == character && single.CharacterStart == start && single.CharacterLength == character.Length;
+
+            Assert("真实空行", "两个表格之间的空段落报告为真实空行", () => bundle.BlankIssues.Count(issue => issue.TargetType == "BlankParagraph") == 1);
+            Assert("真实空行", "单元格内两段文字之间的空段落只报告一次", () => bundle.BlankIssues.Count(issue => issue.TargetType == "TableCellParagraph") == 1);
+            Assert("真实空行", "表格单元格空行定位到第2个单元格段落", () => bundle.BlankIssues.Single(issue => issue.TargetType == "TableCellParagraph").Locator is { CellParagraphIndex: 1 });
+
+            Assert("局部格式", "正文局部11磅只报告异常字符", () => OnlyCharacter(bundle.BodySizeIssues, "正常临正常", "临", 2));
+            Assert("局部格式", "整段四号要求下整段十一磅作为一个范围报告", () => OnlyCharacter(bundle.BodyFourSizeIssues, "整段十一磅", "整段十一磅", 0));
+            Assert("局部格式", "大部四号段落只报告局部两个字符", () => OnlyCharacter(bundle.BodyFourSizeIssues, "大部正常两个局部", "两个", 4));
+            Assert("局部格式", "单个异常字符夹在正确字符之间只报告该字符", () => OnlyCharacter(bundle.BodyFourSizeIssues, "甲乙丙", "乙", 1));
+            Assert("局部格式", "段落标记字号不参与可见字符审核", () => !IssuesOf(bundle.BodySizeIssues, "段落标记正常").Any());
+            Assert("局部格式", "空Run字号不参与可见字符审核", () => !IssuesOf(bundle.BodySizeIssues, "空Run正常").Any());
+            Assert("局部格式", "正文仿宋_GB2312整段报告字体", () => OnlyCharacter(bundle.BodyFontIssues, "仿宋GB测试", "仿宋GB测试", 0));
+            Assert("局部格式", "标题局部11磅只报告异常字符", () => OnlyCharacter(bundle.HeadingSizeIssues, "标题临测试", "临", 2));
+            Assert("局部格式", "标题仿宋_GB2312报告字体", () => IssuesOf(bundle.HeadingFontIssues, "仿宋标题").Any());
+            Assert("局部格式", "正确标题不误报", () => !IssuesOf(bundle.HeadingFontIssues, "三.正常标题").Any() && !IssuesOf(bundle.HeadingSizeIssues, "三.正常标题").Any());
+            Assert("局部格式", "标题不按正文规则重复审核", () => !bundle.BodySizeIssues.Concat(bundle.BodyFontIssues).Any(issue => issue.SourceText is "标题临测试" or "仿宋标题"));
+            Assert("局部格式", "表格局部11磅只报告异常字符", () => OnlyCharacter(bundle.TableSizeIssues, "表格临测试", "临", 2));
+            Assert("局部格式", "表格局部字号问题定位到所在段落节点", () => IssuesOf(bundle.TableSizeIssues, "表格临测试").Single().NodeId == bundle.Index.FindParagraph(bundle.TableSizeParagraph)!.NodeId);
+            Assert("局部格式", "表格仿宋_GB2312报告字体", () => IssuesOf(bundle.TableFontIssues, "表格仿宋测试").Any());
+            Assert("局部格式", "表格文字不按正文规则重复审核", () => !bundle.BodySizeIssues.Any(issue => issue.SourceText == "表格临测试"));
+            Assert("局部格式", "文本框局部11磅只报告一次", () => bundle.BodySizeIssues.Count(issue => issue.SourceText.Contains("文本框", StringComparison.Ordinal) && issue.OriginalCharacter == "临") == 1);
+
+            Assert("符号", "中文之间仿宋箭头只报告该箭头", () => OnlyCharacter(bundle.BodyFontIssues, "施工准备→现场围挡→管线探测", "→", 4));
+            Assert("符号", "西文之间两个仿宋箭头分别报告", () => IssuesOf(bundle.BodyFontIssues, "A→B→C").Select(issue => (issue.OriginalCharacter, issue.CharacterStart)).SequenceEqual([("→", 1), ("→", 3)]));
+            Assert("符号", "标题中等线点号只报告点号", () => OnlyCharacter(bundle.HeadingFontIssues, "二.工程详细说明", ".", 1));
+            Assert("符号", "自动编号的等线编号符号能够检测", () => IssuesOf(bundle.HeadingFontIssues, "自动编号标题").Any(issue => issue.Actual.Contains("等线", StringComparison.Ordinal)));
+            Assert("符号", "箭头→按所在字体槽判定", () => IsSymbolMismatch(resolver, "→"));
+            Assert("符号", "带圈数字①按所在字体槽判定", () => IsSymbolMismatch(resolver, "①"));
+            Assert("符号", "单位符号℃按所在字体槽判定", () => IsSymbolMismatch(resolver, "℃"));
+            Assert("符号", "数学符号×按所在字体槽判定", () => IsSymbolMismatch(resolver, "×"));
+            Assert("符号", "上标符号仍按所在字体槽判定", () => IsSymbolMismatch(resolver, "→", superscript: true));
+
+            // The first bundle's signature and count seed the lists, so five audits are compared.
+            signatures.Add(Signature(bundle));
+            repeatedIssueCounts.Add(bundle.AllIssues.Count);
+            exportAudit = BuildFiveIssueExportResult(bundle, sample);
+        }
+
+        for (var repeat = 1; repeat < 5; repeat++)
+        {
+            using var repeated = AuditSample(sample);
+            signatures.Add(Signature(repeated));
+            repeatedIssueCounts.Add(repeated.AllIssues.Count);
+        }
+
+        var commentPath = Path.Combine(directory, "BlankLineLocalFormatSymbol_审核批注版.docx");
+        var export = WordCommentExportService.Generate(sample, exportAudit.Issues, commentPath, new WordCommentExportOptions { MergeSameLocationIssues = false });
+        Assert("批注输出", "5个问题全部写入Word批注", () => export.IsComplete && export.CommentedIssueCount == 5 && export.AddedCommentCount == 5);
+        Assert("批注输出", "局部字号批注只覆盖两个字符", () => CommentedTexts(commentPath, "大部正常两个局部").SequenceEqual(["两个"]));
+        Assert("批注输出", "标题点号批注只覆盖点号", () => CommentedTexts(commentPath, "二.工程详细说明").SequenceEqual(["."]));
+
+        var tableCellPath = Path.Combine(directory, "TableCellBlankCoverage.docx");
+        CreateTableCellBlankCoverageDocument(tableCellPath);
+        var tableCells = RunTableCellBlankCoverage(tableCellPath);
+        Assert("表格空行", "单元格开头、中间、末尾空行均为真实空行", () => IsClassification(tableCells, 0, 0, BlankParagraphKind.RealBlankParagraph) && IsClassification(tableCells, 1, 1, BlankParagraphKind.RealBlankParagraph) && IsClassification(tableCells, 2, 1, BlankParagraphKind.RealBlankParagraph));
+        Assert("表格空行", "连续两个和三个空行逐个为真实空行", () => Enumerable.Range(1, 2).All(paragraph => IsClassification(tableCells, 3, paragraph, BlankParagraphKind.RealBlankParagraph)) && Enumerable.Range(1, 3).All(paragraph => IsClassification(tableCells, 4, paragraph, BlankParagraphKind.RealBlankParagraph)));
+        Assert("表格空行", "完全空白单元格为真实空行", () => IsClassification(tableCells, 6, 0, BlankParagraphKind.RealBlankParagraph));
+        Assert("表格空行", "嵌套表格后的必需段落为结构段落", () => IsClassification(tableCells, 7, 1, BlankParagraphKind.NestedTableStructuralParagraph) && IsClassification(tableCells, 8, 1, BlankParagraphKind.NestedTableStructuralParagraph));
+        Assert("表格空行", "嵌套表格后的额外空行为真实空行", () => IsClassification(tableCells, 8, 2, BlankParagraphKind.RealBlankParagraph));
+        Assert("表格空行", "每个单元格报告数与真实空行数一致", () => Enumerable.Range(0, tableCells.Classifications.Count).All(cell => CountReported(tableCells, cell) == tableCells.Classifications[cell].Count(kind => kind == BlankParagraphKind.RealBlankParagraph)) && tableCells.Issues.Count == 12);
+        Assert("表格空行", "表格空行问题定位到对应段落节点", () => tableCells.Issues.All(issue => issue.Locator is { } locator && tableCells.NodeIdsByPosition.TryGetValue(PositionKey(locator.CellIndex, locator.CellParagraphIndex), out var nodeId) && nodeId == issue.NodeId));
+
+        var verticalMergePath = Path.Combine(directory, "VerticalMergeBlankCoverage.docx");
+        CreateVerticalMergeBlankCoverageDocument(verticalMergePath);
+        var verticalMerge = RunVerticalMergeBlankCoverage(verticalMergePath);
+        Assert("纵向合并", "合并起始空单元格按完全空白单元格报告", () => verticalMerge is { RestartKind: BlankParagraphKind.RealBlankParagraph, RestartIssueCount: 1 });
+        Assert("纵向合并", "显式continue单元格不报告空行", () => verticalMerge is { ExplicitContinueKind: BlankParagraphKind.TableMergeContinuationParagraph, ExplicitContinueIssueCount: 0 });
+        Assert("纵向合并", "未写val的vMerge按continue处理且不报告", () => verticalMerge is { ImplicitContinueKind: BlankParagraphKind.TableMergeContinuationParagraph, ImplicitContinueIssueCount: 0 });
+        Assert("纵向合并", "普通单元格文字之间的空行照常报告", () => verticalMerge.OrdinaryTableBlankIssueCount == 1);
+
+        var whitespace = RunWhitespaceCoverage(Path.Combine(directory, "WhitespaceCoverage.docx"));
+        Assert("空白字符", "单个普通空格报告且只有一条", () => whitespace.Issues.Count(issue => issue.SourceText == "工[空格]期") == 1);
+        Assert("空白字符", "连续普通空格合并为一条", () => whitespace.Issues.Count(issue => issue.SourceText == "文字[空格×3]文本") == 1);
+        Assert("空白字符", "不间断、全角、Tab和零宽空白各报告一条", () => new[] { "甲[不间断空格]乙", "甲[全角空格]乙", "甲[Tab]乙", "甲[零宽空格]乙" }.All(text => whitespace.Issues.Count(issue => issue.SourceText == text) == 1) && whitespace.Issues.Count == 6);
+        Assert("空白字符", "空格批注完整写入且只覆盖空格", () => whitespace.CommentExportComplete && whitespace.ExactCommentRange && whitespace.CommentText.Contains("空格", StringComparison.Ordinal));
+
+        Assert("稳定性", "同一文件连续5次结果一致且原Word Hash不变", () => signatures.Distinct(StringComparer.Ordinal).Count() == 1 && repeatedIssueCounts.Distinct().Count() == 1 && whitespace.SourceUnchanged && Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(sample))) == originalHash);
+
+        // A run whose assertion count differs from ExpectedCount can never report a full pass.
+        var countPassed = details.Count == ExpectedCount;
+        if (!countPassed) details.Add($"断言数量错误：期望{ExpectedCount}，实际{details.Count}。");
+        File.WriteAllLines(report, new[] { "v13 真实空行、局部格式与符号专项回归", "结果：" + ((countPassed && passed == ExpectedCount) ? "通过" : "失败"), $"通过：{passed}/{ExpectedCount}", "连续5次问题数：" + string.Join(",", repeatedIssueCounts), "样例SHA-256：" + originalHash, string.Empty }.Concat(details), new UTF8Encoding(false));
+        return new BlankLineLocalFormatSymbolSelfCheckResult(ExpectedCount, countPassed ? passed : Math.Min(passed, ExpectedCount - 1), details, sample, report, repeatedIssueCounts);
+    }
+
+    /// <summary>
+    /// The text each comment range covers in the paragraph whose text is exactly paragraphText,
+    /// in document order.
+    /// </summary>
+    private static List<string> CommentedTexts(string path, string paragraphText)
+    {
+        using var document = WordprocessingDocument.Open(path, false);
+        var paragraph = FindParagraph(document.MainDocumentPart!.Document!.Body!, paragraphText);
+        var texts = new List<string>();
+        StringBuilder? current = null;
+        foreach (var element in paragraph.Descendants())
+        {
+            if (element is CommentRangeStart) current = new StringBuilder();
+            else if (element is CommentRangeEnd && current is not null) { texts.Add(current.ToString()); current = null; }
+            else if (element is Text text) current?.Append(text.Text);
+        }
+
+        return texts;
+    }
+
     private sealed class AuditBundle : IDisposable
     {
         public AuditBundle(
