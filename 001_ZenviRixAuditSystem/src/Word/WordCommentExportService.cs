@@ -1653,7 +1653,7 @@ public static class WordCommentExportService
             Date = DateTime.Now
         };
 
-        comment.Append(CreateCommentParagraph(issues.Count == 1 ? "鉴文审核：此处发现1项问题" : $"鉴文审核：此处发现{issues.Count}项问题"));
+        comment.Append(CreateCommentParagraph(issues.Count == 1 ? "标客审核：此处发现1项问题" : $"标客审核：此处发现{issues.Count}项问题"));
 
         for (int i = 0; i < issues.Count; i++)
         {
