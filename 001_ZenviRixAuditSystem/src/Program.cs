@@ -42,9 +42,9 @@ try
             AppContext.BaseDirectory,
             "Diagnostics",
             $"SuperscriptRuntimeVerification_{DateTime.Now:yyyyMMdd_HHmmssfff}.txt");
-    // GetDirectoryName is non-null here because both a custom path and the default are expected to
-    // name a file inside a directory.
-    Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+    // The full path always has a folder, so a bare file name such as "result.txt" is written to
+    // the working folder.
+    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output))!);
 
     var lines = new List<string>
     {

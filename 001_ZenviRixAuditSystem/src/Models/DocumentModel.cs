@@ -170,7 +170,7 @@ namespace ZenviRix.AuditSystem.Models
         /// Derived only from RegionType, so it can disagree with IsInsideTocField and
         /// IsInsideTocContentControl, which are set on their own.
         /// </summary>
-        public bool IsInToc => RegionType is DocumentRegionType.TocField or DocumentRegionType.TocContentControl;
+        public bool IsInToc => RegionType is not DocumentRegionType.Body;
 
         public int TocLevel { get; internal set; }
 

@@ -133,8 +133,8 @@ public static class TableFormatAuditService
 
                     if (matchedParagraph is not null)
                     {
-                        // -1 and 0 are passed as the range for a paragraph-level attachment with
-                        // no character span.
+                        // -1 and 0 leave the range to the issue's own highlight; an issue without
+                        // one is attached to the whole paragraph.
                         locatorService.AttachToElement(issue, matchedParagraph, -1, 0);
                     }
                 }

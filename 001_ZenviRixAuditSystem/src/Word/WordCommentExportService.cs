@@ -715,7 +715,7 @@ public static class WordCommentExportService
             .Equals("MainDocument", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static Paragraph? FindTargetParagraph(
+    internal static Paragraph? FindTargetParagraph(
         MainDocumentPart mainPart,
         Body body,
         IReadOnlyList<Paragraph> bodyParagraphs,
