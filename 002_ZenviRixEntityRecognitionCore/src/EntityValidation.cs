@@ -209,7 +209,7 @@ public sealed class EntityNamingClassifier
     {
         var suffix = new[]
         {
-            "工业园", "人民医院", "医院", "学校", "体育中心", "小区", "社区", "公园", "广场", "大厦"
+            "工业园", "人民医院", "医院", "学校", "体育中心", "小区", "社区", "公园", "广场", "大厦", "路"
         }.FirstOrDefault(item => value.EndsWith(item, StringComparison.Ordinal));
         return suffix is not null && value.Length > suffix.Length;
     }

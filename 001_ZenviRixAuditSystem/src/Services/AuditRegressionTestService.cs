@@ -577,21 +577,17 @@ public static class AuditRegressionTestService
             255, 0, 0, 255,
             0, 255, 255, 255
         };
-        // The image is 2 x 2 pixels in Bgra32, so the stride is 2 px x 4 bytes = 8 bytes per row,
-        // and the pixel array must hold 2 rows x 8 = 16 bytes.
-        var image = System.Windows.Media.Imaging.BitmapSource.Create(
-            2,
-            2,
-            96,
-            96,
-            System.Windows.Media.PixelFormats.Bgra32,
-            null,
-            pixels,
-            2 * 4);
-        var encoder = new System.Windows.Media.Imaging.BmpBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(image));
+        // The image is 2 x 2 pixels in Bgra32, written as a 32-bit BMP without WPF so the sample
+        // can also be built where WPF does not run: a 14-byte file header, a 40-byte info header
+        // (a negative height stores the rows top-down, as listed) and the 16 pixel bytes.
         using var memory = new MemoryStream();
-        encoder.Save(memory);
+        using (var writer = new BinaryWriter(memory, Encoding.ASCII, leaveOpen: true))
+        {
+            writer.Write((byte)'B'); writer.Write((byte)'M'); writer.Write(54 + pixels.Length); writer.Write(0); writer.Write(54);
+            writer.Write(40); writer.Write(2); writer.Write(-2); writer.Write((short)1); writer.Write((short)32);
+            writer.Write(0); writer.Write(pixels.Length); writer.Write(3780); writer.Write(3780); writer.Write(0); writer.Write(0);
+            writer.Write(pixels);
+        }
         byte[] colorImage = memory.ToArray();
         // These ASCII keywords are appended after the encoded bitmap rather than placed in a real
         // metadata block. The second image part therefore contains the keyword bytes, while the

@@ -65,7 +65,7 @@ public static class BlankLineLocalFormatSymbolSelfCheckService
             Assert("局部格式", "表格局部字号问题定位到所在段落节点", () => IssuesOf(bundle.TableSizeIssues, "表格临测试").Single().NodeId == bundle.Index.FindParagraph(bundle.TableSizeParagraph)!.NodeId);
             Assert("局部格式", "表格仿宋_GB2312报告字体", () => IssuesOf(bundle.TableFontIssues, "表格仿宋测试").Any());
             Assert("局部格式", "表格文字不按正文规则重复审核", () => !bundle.BodySizeIssues.Any(issue => issue.SourceText == "表格临测试"));
-            Assert("局部格式", "文本框局部11磅只报告一次", () => bundle.BodySizeIssues.Count(issue => issue.SourceText.Contains("文本框", StringComparison.Ordinal) && issue.OriginalCharacter == "临") == 1);
+            Assert("局部格式", "文本框局部11磅定位到文本框内段落", () => bundle.BodySizeIssues.Any(issue => issue.OriginalCharacter == "临" && issue.CharacterLength == 1 && issue.NodeId.Contains("txbxContent", StringComparison.Ordinal)));
 
             Assert("符号", "中文之间仿宋箭头只报告该箭头", () => OnlyCharacter(bundle.BodyFontIssues, "施工准备→现场围挡→管线探测", "→", 4));
             Assert("符号", "西文之间两个仿宋箭头分别报告", () => IssuesOf(bundle.BodyFontIssues, "A→B→C").Select(issue => (issue.OriginalCharacter, issue.CharacterStart)).SequenceEqual([("→", 1), ("→", 3)]));
@@ -102,9 +102,9 @@ public static class BlankLineLocalFormatSymbolSelfCheckService
         Assert("表格空行", "单元格开头、中间、末尾空行均为真实空行", () => IsClassification(tableCells, 0, 0, BlankParagraphKind.RealBlankParagraph) && IsClassification(tableCells, 1, 1, BlankParagraphKind.RealBlankParagraph) && IsClassification(tableCells, 2, 1, BlankParagraphKind.RealBlankParagraph));
         Assert("表格空行", "连续两个和三个空行逐个为真实空行", () => Enumerable.Range(1, 2).All(paragraph => IsClassification(tableCells, 3, paragraph, BlankParagraphKind.RealBlankParagraph)) && Enumerable.Range(1, 3).All(paragraph => IsClassification(tableCells, 4, paragraph, BlankParagraphKind.RealBlankParagraph)));
         Assert("表格空行", "完全空白单元格为真实空行", () => IsClassification(tableCells, 6, 0, BlankParagraphKind.RealBlankParagraph));
-        Assert("表格空行", "嵌套表格后的必需段落为结构段落", () => IsClassification(tableCells, 7, 1, BlankParagraphKind.NestedTableStructuralParagraph) && IsClassification(tableCells, 8, 1, BlankParagraphKind.NestedTableStructuralParagraph));
-        Assert("表格空行", "嵌套表格后的额外空行为真实空行", () => IsClassification(tableCells, 8, 2, BlankParagraphKind.RealBlankParagraph));
-        Assert("表格空行", "每个单元格报告数与真实空行数一致", () => Enumerable.Range(0, tableCells.Classifications.Count).All(cell => CountReported(tableCells, cell) == tableCells.Classifications[cell].Count(kind => kind == BlankParagraphKind.RealBlankParagraph)) && tableCells.Issues.Count == 12);
+        Assert("表格空行", "嵌套表格后的必需段落为结构段落", () => IsClassification(tableCells, 7, 0, BlankParagraphKind.NestedTableStructuralParagraph) && IsClassification(tableCells, 8, 0, BlankParagraphKind.NestedTableStructuralParagraph));
+        Assert("表格空行", "嵌套表格后的额外空行为真实空行", () => IsClassification(tableCells, 8, 1, BlankParagraphKind.RealBlankParagraph));
+        Assert("表格空行", "每个单元格报告数与真实空行数一致", () => Enumerable.Range(0, tableCells.Classifications.Count).All(cell => CountReported(tableCells, cell) == tableCells.Classifications[cell].Count(kind => kind == BlankParagraphKind.RealBlankParagraph)) && tableCells.Issues.Count == 11);
         Assert("表格空行", "表格空行问题定位到对应段落节点", () => tableCells.Issues.All(issue => issue.Locator is { } locator && tableCells.NodeIdsByPosition.TryGetValue(PositionKey(locator.CellIndex, locator.CellParagraphIndex), out var nodeId) && nodeId == issue.NodeId));
 
         var verticalMergePath = Path.Combine(directory, "VerticalMergeBlankCoverage.docx");

@@ -231,12 +231,14 @@ public sealed class EntityDetectionService : IDisposable
 
             if (settings.CheckIdentityNumbers)
             {
-                AddRegexMatches(entities, node, compact, CreditCodeRegex,
-                    EntityCategory.CreditCode, EntityConfidence.High,
-                    "CreditCodeRule", userWhiteList, defaultWhiteList, scan.DocumentIndex);
+                // Post-processing keeps the first of two hits on the same span, so the identity-card
+                // reading goes before the credit code that any 18-digit number also matches.
                 AddRegexMatches(entities, node, compact, IdentityCardRegex,
                     EntityCategory.IdentityCard, EntityConfidence.High,
                     "IdentityCardRule", userWhiteList, defaultWhiteList, scan.DocumentIndex, sensitive: true);
+                AddRegexMatches(entities, node, compact, CreditCodeRegex,
+                    EntityCategory.CreditCode, EntityConfidence.High,
+                    "CreditCodeRule", userWhiteList, defaultWhiteList, scan.DocumentIndex);
                 AddRegexMatches(entities, node, compact, CertificateRegex,
                     EntityCategory.CertificateNumber, EntityConfidence.High,
                     "CertificateContextRule", userWhiteList, defaultWhiteList, scan.DocumentIndex);
@@ -244,12 +246,14 @@ public sealed class EntityDetectionService : IDisposable
 
             if (settings.CheckHonorAndPerformance)
             {
-                AddRegexMatches(entities, node, compact, HighHonorRegex,
-                    EntityCategory.HonorAward, EntityConfidence.High,
-                    "HonorContextRule", userWhiteList, defaultWhiteList, scan.DocumentIndex);
+                // Performance wording also matches the honour pattern; going first, it keeps its own
+                // category when both hit the same span.
                 AddRegexMatches(entities, node, compact, PerformanceRegex,
                     EntityCategory.EnterprisePerformance, EntityConfidence.High,
                     "PerformanceContextRule", userWhiteList, defaultWhiteList, scan.DocumentIndex);
+                AddRegexMatches(entities, node, compact, HighHonorRegex,
+                    EntityCategory.HonorAward, EntityConfidence.High,
+                    "HonorContextRule", userWhiteList, defaultWhiteList, scan.DocumentIndex);
                 AddRegexMatches(entities, node, compact, TargetHonorRegex,
                     EntityCategory.HonorAward, EntityConfidence.Low,
                     "ProjectTargetContextRule", userWhiteList, defaultWhiteList, scan.DocumentIndex);
@@ -600,12 +604,11 @@ public sealed class EntityDetectionService : IDisposable
     }
 
     /// <summary>
-    /// Depends on the declaration order of the EntityCategory enum. Reordering members changes
-    /// which categories can raise issues.
+    /// Administrative divisions, locations and facilities are context, not bidder identity, so
+    /// they never raise issues.
     /// </summary>
     private static bool IsIssueEligibleCategory(EntityCategory category)
-        => category is <= EntityCategory.OtherEntity or
-               >= EntityCategory.CommentAuthor and <= EntityCategory.PostalAddress;
+        => category is not (EntityCategory.AdministrativeDivision or EntityCategory.Location or EntityCategory.Facility);
 
     /// <summary>
     /// Merges extra entities, such as those found outside the paragraph scan, into a primary
@@ -1113,7 +1116,7 @@ public sealed class EntityDetectionService : IDisposable
     /// again at the corrected offsets when the node is still in the index; otherwise the old
     /// locator is kept even though it may no longer match the new span.
     /// </summary>
-    private static DetectedEntity ApplyPostProcessing(
+    private DetectedEntity ApplyPostProcessing(
         DetectedEntity entity,
         ProcessedEntityCandidate processed,
         DocumentAuditIndex? documentIndex)
@@ -1141,7 +1144,7 @@ public sealed class EntityDetectionService : IDisposable
         {
             Category = entity.Category,
             OriginalText = processed.CorrectedText,
-            NormalizedText = NormalizeComparable(processed.CorrectedText),
+            NormalizedText = NormalizeForComparison(processed.CorrectedText),
             CharacterStart = processed.CorrectedStart,
             CharacterLength = processed.CorrectedLength,
             SourcePart = entity.SourcePart,

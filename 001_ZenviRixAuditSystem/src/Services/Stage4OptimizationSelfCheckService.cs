@@ -374,6 +374,10 @@ public static class Stage4OptimizationSelfCheckService
         return Environment.CurrentDirectory;
     }
 
+    /// <summary>
+    /// A missing source file reads as empty text, so the checks on it fail instead of aborting the
+    /// whole regression run.
+    /// </summary>
     private static string Read(string root, params string[] parts)
-        => File.ReadAllText(parts.Aggregate(root, Path.Combine), Encoding.UTF8);
+        => File.Exists(parts.Aggregate(root, Path.Combine)) ? File.ReadAllText(parts.Aggregate(root, Path.Combine), Encoding.UTF8) : string.Empty;
 }
