@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -152,9 +153,26 @@ public sealed class SelfCheckSwitchTests : IDisposable
             Environment.CurrentDirectory = workingDirectory;
         }
 
-        var report = File.ReadAllText(result.ReportFilePath);
-        Assert.DoesNotContain("自检异常", report);
+        var report = File.ReadAllLines(result.ReportFilePath);
+        Assert.DoesNotContain(report, line => line.StartsWith("自检异常", StringComparison.Ordinal));
         Assert.Contains("审核问题明细：", report);
+        // Only the lines that must pass here: the README lists the others and why they fail.
+        foreach (var rule in new[] { "审核主流程", "单个空格检测", "单个空行检测", "斜体禁止检测", "下划线禁止检测", "表格底纹检测", "已删除域代码规则不执行", "页码存在性检测", "A4纸张误报检查" })
+        {
+            Assert.Contains(rule + "：通过", report);
+        }
+
+        foreach (var check in new[]
+        {
+            "有效格式解析自检", "文档定位自检", "历史定位回归", "核心稳定性第1步自检", "字符检测第2步自检",
+            "v13加粗、斜体、同名实体与表格底纹专项自检", "真实空行、局部格式与符号专项自检", "工程单位字体与目录空白专项自检",
+            "上下标格式与表格空行专项自检", "上标字符完整运行路径专项自检", "EastAsia font slot self-check", "Run-level formatting self-check"
+        })
+        {
+            Assert.Contains(report, line => Regex.IsMatch(line, "^" + Regex.Escape(check) + @"(：|: )(\d+)/\2 ?(通过|passed)$"));
+        }
+
+        Assert.Contains(report, line => Regex.IsMatch(line, @"^实体候选后处理专项自检：\d+通过，0失败$"));
     }
 
     [Fact]
