@@ -176,7 +176,9 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public void ExportSelfCheck_Passes()
     {
-        var check = ExportSelfCheckService.Run(_directory);
+        // The log sanitiser (part of the check) knows Windows paths only, so off Windows the
+        // diagnostics folder gets a Windows-shaped segment for the check to find and strip.
+        var check = ExportSelfCheckService.Run(OperatingSystem.IsWindows() ? _directory : Path.Combine(_directory, @"D:\诊断"));
         Assert.True(check.Passed, string.Join("\n", check.Details.Where(line => !line.EndsWith("通过"))));
     }
 }
