@@ -14,7 +14,8 @@ namespace ZenviRix.AuditSystem.Tests;
 public sealed class SelfCheckSwitchCollection;
 
 /// <summary>
-/// One test per diagnostic switch of App.OnStartup, each calling what the switch calls.
+/// One test per diagnostic switch of App.OnStartup, each calling what the switch calls
+/// (--export-self-test-console: ExportTests.ExportSelfCheck_Passes).
 /// </summary>
 [Collection(nameof(SelfCheckSwitchTests))]
 public sealed class SelfCheckSwitchTests : IDisposable
@@ -58,17 +59,6 @@ public sealed class SelfCheckSwitchTests : IDisposable
         {
             Environment.SetEnvironmentVariable("ZENVIRIX_LOCAL_CHARACTER_DOCUMENT", null);
         }
-    }
-
-    [Fact]
-    public void ExportSelfTestConsole_Passes()
-    {
-        var result = ExportSelfCheckService.Run(_directory);
-
-        // The log sanitizer knows Windows paths only, so off Windows the temporary folder's path
-        // stays in the sanitized text and that one line fails.
-        var failed = result.Details.Where(line => !line.EndsWith("通过", StringComparison.Ordinal)).ToList();
-        Assert.True(result.Passed || (!OperatingSystem.IsWindows() && failed is ["日志完整路径脱敏：失败"]), string.Join(Environment.NewLine, failed));
     }
 
     [Fact]
