@@ -3,10 +3,12 @@ namespace PrileVio.AuditModules.IdentityInformation;
 public sealed partial class OnnxEntityRecognitionService : IEntityRecognitionService, IAsyncDisposable
 {
     /// <summary>
-    /// Nothing to release yet, so disposal completes synchronously without awaiting.
+    /// Releases the ONNX session; disposal completes synchronously without awaiting.
     /// </summary>
     public ValueTask DisposeAsync()
     {
+        _session?.Dispose();
+        _session = null;
         return ValueTask.CompletedTask;
     }
 }
