@@ -498,8 +498,13 @@ public partial class App : Application
             MessageBoxButton.OK,
             MessageBoxImage.Error);
         // Marking the exception handled keeps the application running after the message box
-        // instead of terminating.
+        // instead of terminating. Before the main window is shown (ShutdownMode is still
+        // OnExplicitShutdown from App.xaml) nothing else would end the process, so it exits.
         e.Handled = true;
+        if (Current.ShutdownMode == ShutdownMode.OnExplicitShutdown)
+        {
+            Current.Shutdown(-1);
+        }
     }
 
     private static void OnCurrentDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)

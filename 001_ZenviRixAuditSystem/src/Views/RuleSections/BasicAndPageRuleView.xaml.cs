@@ -8,7 +8,7 @@ namespace ZenviRix.AuditSystem.Views.RuleSections;
 public partial class BasicAndPageRuleView : UserControl
 {
     /// <summary>
-    /// Its XAML holds no controls yet; rules for this section are bound elsewhere.
+    /// Hosts PageRuleView and BodyRuleView; each binds its own settings.
     /// </summary>
     public BasicAndPageRuleView()
     {

@@ -7,7 +7,7 @@ namespace ZenviRix.AuditSystem.Views.RuleSections
     public partial class BodyAndTableRuleView : UserControl
     {
         /// <summary>
-        /// This view has no code-behind logic; the layout holds an empty grid.
+        /// This view has no code-behind logic; it hosts TableRuleView and ImageRuleView.
         /// </summary>
         public BodyAndTableRuleView()
         {
