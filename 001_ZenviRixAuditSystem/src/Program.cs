@@ -12,10 +12,10 @@ verify-all --document "Word全路径" --profile-directory "规则目录" --diagn
     return 2;
 }
 
-// The action word is skipped so only option/value pairs reach the parser.
-var values = ParseArguments(args.Skip(1));
 try
 {
+    // The action word is skipped so only option/value pairs reach the parser.
+    var values = ParseArguments(args.Skip(1));
     var documentPath = Required(values, "document");
     var profileDirectory = Required(values, "profile-directory");
     var diagnosticsDirectory = Required(values, "diagnostics-directory");

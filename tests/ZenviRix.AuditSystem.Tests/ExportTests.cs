@@ -97,6 +97,8 @@ public sealed class ExportTests : IDisposable
             wordRows = word.MainDocumentPart!.Document!.Descendants<Table>()
                 .Single(table => table.Elements<TableRow>().First().InnerText.Contains("问题位置"))
                 .Elements<TableRow>().Skip(1).Select(row => row.InnerText).ToList();
+            // Office 2010 is the first schema that knows the w:start/w:end cell margins the summary writes.
+            Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator(FileFormatVersions.Office2010).Validate(word));
         }
 
         List<string> excelRows;

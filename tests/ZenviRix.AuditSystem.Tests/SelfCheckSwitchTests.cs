@@ -168,7 +168,7 @@ public sealed class SelfCheckSwitchTests : IDisposable
     [Fact]
     public async Task AuditWithEntityDetection_FindsCompanyAndPersonName()
     {
-        var document = CreateDocument("audit-entities.docx", TextParagraph("建设单位：贵州某某建设有限公司"), TextParagraph("项目经理：张三"));
+        var document = CreateDocument("audit-entities.docx", TextParagraph("建设单位：贵州某某建设有限公司"), TextParagraph("项目经理：张三"), TextParagraph("身份证号：110101199003077571"));
         var rules = new AuditRuleSet();
         rules.Entity.EnableEntityDetection = true;
 
@@ -176,6 +176,9 @@ public sealed class SelfCheckSwitchTests : IDisposable
 
         Assert.Contains(result.Issues, issue => issue.RuleId.StartsWith("IDENTITY_", StringComparison.Ordinal) && issue.Actual == "贵州某某建设有限公司");
         Assert.Contains(result.Issues, issue => issue.RuleId == "IDENTITY_PERSON_NAME" && issue.Actual == "张三");
+        // "证号" inside "身份证号" is no certificate label: the number stays the masked ID card.
+        Assert.Contains(result.Issues, issue => issue.RuleId == "IDENTITY_ID_CARD" && issue.Actual == "110************71");
+        Assert.DoesNotContain(result.Issues, issue => issue.RuleId == "IDENTITY_CERTIFICATE_NUMBER");
     }
 
     /// <summary>

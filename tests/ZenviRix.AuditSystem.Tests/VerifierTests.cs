@@ -51,4 +51,13 @@ public class VerifierTests
     {
         Assert.Equal(2, RunVerifier(Path.GetTempPath(), "verify-nothing").ExitCode);
     }
+
+    [Fact]
+    public void ValueWithoutOptionName_ExitsWithOneAndSaysWhy()
+    {
+        var (exitCode, error) = RunVerifier(Path.GetTempPath(), "verify-document", "document.docx");
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains("参数 document.docx 缺少选项名。", error);
+    }
 }

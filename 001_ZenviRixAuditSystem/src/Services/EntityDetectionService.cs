@@ -715,7 +715,7 @@ public sealed class EntityDetectionService : IDisposable
         @"(?<!\d)\d{6}(?:18|19|20)\d{2}(?:0[1-9]|1[0-2])(?:0[1-9]|[12]\d|3[01])\d{3}[0-9Xx](?!\d)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex CertificateRegex = new(
-        @"(?:注册编号|证书编号|证号|专利号|资质证书编号|安全生产考核证编号|职称证书编号)[:：]?[A-Z0-9\-（）()]{4,40}",
+        @"(?:注册编号|证书编号|(?<!身份)证号|专利号|资质证书编号|安全生产考核证编号|职称证书编号)[:：]?[A-Z0-9\-（）()]{4,40}",
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     private static readonly Regex AddressRegex = new(
         @"(?:地址|注册地址|企业地址|通信地址|所在地)[:：][^，。；;\r\n]{4,80}",

@@ -211,7 +211,6 @@ public sealed class WordSummaryExportService : IWordSummaryExportService
         var table = new Table();
         table.Append(new TableProperties(
             new TableWidth { Width = ContentWidth.ToString(), Type = TableWidthUnitValues.Dxa },
-            new TableLayout { Type = TableLayoutValues.Fixed },
             new TableBorders(
                 Border<TopBorder>(),
                 Border<LeftBorder>(),
@@ -219,6 +218,7 @@ public sealed class WordSummaryExportService : IWordSummaryExportService
                 Border<RightBorder>(),
                 Border<InsideHorizontalBorder>(),
                 Border<InsideVerticalBorder>()),
+            new TableLayout { Type = TableLayoutValues.Fixed },
             new TableCellMarginDefault(
                 new TopMargin { Width = "70", Type = TableWidthUnitValues.Dxa },
                 new StartMargin { Width = "70", Type = TableWidthUnitValues.Dxa },
@@ -268,11 +268,11 @@ public sealed class WordSummaryExportService : IWordSummaryExportService
             // column 0 is shaded, and only when firstColumnShaded is set.
             if (isHeader || firstColumnShaded && columnIndex == 0)
             {
-                properties.Append(new Shading
+                properties.Shading = new Shading
                 {
                     Val = ShadingPatternValues.Clear,
                     Fill = isHeader ? HeaderFill : SectionFill
-                });
+                };
             }
 
             var cell = new TableCell(properties);
@@ -311,7 +311,7 @@ public sealed class WordSummaryExportService : IWordSummaryExportService
             new FontSizeComplexScript { Val = fontSize.ToString() });
         if (bold)
         {
-            runProperties.Append(new Bold());
+            runProperties.Bold = new Bold();
         }
 
         return new Paragraph(
