@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using ZenviRix.AuditSystem.Helpers;
 using ZenviRix.AuditSystem.Models;
 using ZenviRix.AuditSystem.ViewModels;
 using ZenviRix.AuditSystem.Services;
@@ -39,6 +40,14 @@ public partial class IssueSummaryView : UserControl
         // 审核结果视图保留审核执行后的输出面板能力。
         OutputHost.Content = new OutputView(_workflow);
         Loaded += IssueSummaryView_Loaded;
+        // A result stored while this page is shown (e.g. restored from the audit history) reloads it.
+        AuditResultStore.ResultChanged += (_, _) => UiThreadDispatcher.Run(() =>
+        {
+            if (IsLoaded)
+            {
+                LoadAuditResult();
+            }
+        });
     }
 
     private void IssueSummaryView_Loaded(object sender, RoutedEventArgs e)
@@ -821,7 +830,7 @@ public partial class IssueSummaryView : UserControl
         }
     }
 
-    private static string GetCurrentRuleProfileName()
+    internal static string GetCurrentRuleProfileName()
     {
         try
         {
