@@ -1,4 +1,6 @@
 using System.Windows.Controls;
+using ZenviRix.AuditSystem.Models;
+using ZenviRix.AuditSystem.Services;
 
 namespace ZenviRix.AuditSystem.Views.RuleSections;
 
@@ -7,6 +9,11 @@ namespace ZenviRix.AuditSystem.Views.RuleSections;
 /// </summary>
 public partial class BasicAndPageRuleView : UserControl
 {
+    /// <summary>
+    /// Public so the XAML can bind the character-check group to it through the control itself.
+    /// </summary>
+    public OtherRuleSettings OtherSettings => AuditRuleStore.Current.Other;
+
     /// <summary>
     /// Hosts PageRuleView and BodyRuleView; each binds its own settings.
     /// </summary>
