@@ -8,7 +8,7 @@ public class RuleSectionBindingTests
     /// <summary>
     /// Rule settings by the section view whose controls must bind them, spelled as that view's
     /// bindings are: from its DataContext, nested for the prohibitions, or through the control for
-    /// EntitySettings.
+    /// EntitySettings and RecognitionSettings.
     /// </summary>
     private static readonly Dictionary<string, string> PathsByView = new()
     {
@@ -19,6 +19,7 @@ public class RuleSectionBindingTests
             GlobalFormattingProhibitions.DisallowCharacterBorder GlobalFormattingProhibitions.DisallowCharacterShading
             GlobalFormattingProhibitions.DisallowSpecialTextEffects GlobalFormattingProhibitions.DisallowColoredText
             GlobalFormattingProhibitions.ApplyToChartText GlobalFormattingProhibitions.ApplyToHeaderFooter GlobalFormattingProhibitions.ApplyToTextBox
+            EntitySettings.EnableEntityDetection
             """,
         ["PageRuleView"] = "CheckPaperSize PaperSize",
         ["BodyRuleView"] = "CheckFontSize FontSize CheckFontColor FontColor CheckBold BoldRequirement CheckAlignment Alignment",
@@ -31,7 +32,7 @@ public class RuleSectionBindingTests
             CheckRomanNumerals CheckBulletSymbols CheckMathematicalSymbols CheckCurrencySymbols CheckUnitSymbols
             CheckCustomSpecialCharacters CustomSpecialCharactersText
             """,
-        ["HeadingRuleView"] = "CheckLeftIndent CheckRightIndent",
+        ["HeadingRuleView"] = "CheckLeftIndent CheckRightIndent RecognitionSettings.ReportUnknownHeadingCandidates RecognitionSettings.TreatUnknownHeadingAsBody",
         ["ImageRuleView"] = "EntitySettings.CheckPersonRoles"
     };
 
