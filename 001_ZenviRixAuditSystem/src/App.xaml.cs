@@ -71,7 +71,7 @@ public partial class App : Application
                     $"Stable={result.IsStable}");
                 // The exit code is the only signal to the caller: 0 means success, and each mode
                 // has its own failure and exception codes, for example -9 here.
-                Shutdown(0);
+                Shutdown(result.IsStable ? 0 : -9);
             }
             catch (Exception ex)
             {
@@ -171,10 +171,17 @@ public partial class App : Application
             }
             catch (Exception ex)
             {
-                File.WriteAllText(
-                    reportPath,
-                    "有效格式解析器自检异常：" + ex,
-                    new UTF8Encoding(false));
+                try
+                {
+                    File.WriteAllText(
+                        reportPath,
+                        "有效格式解析器自检异常：" + ex,
+                        new UTF8Encoding(false));
+                }
+                catch (Exception writeEx) when (writeEx is IOException || writeEx is UnauthorizedAccessException)
+                {
+                    AppLogService.WriteError("有效格式解析器自检异常。", ex);
+                }
                 Shutdown(-5);
             }
 
