@@ -414,6 +414,7 @@ namespace ZenviRix.AuditSystem.Models
             // Propagates to all six scopes, not only the ones whose ApplyTo flag is set, and turns
             // every scope on.
             PropagateGlobalEffectsToAllScopes(AllScopes().ToArray());
+            OnPropertyChanged(string.Empty);
         }
 
         /// <summary>
