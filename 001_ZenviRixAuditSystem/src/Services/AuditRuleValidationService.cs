@@ -541,7 +541,11 @@ public static class AuditRuleValidationService
                     rules.Other.CheckMathematicalSymbols ||
                     rules.Other.CheckCurrencySymbols ||
                     rules.Other.CheckUnitSymbols ||
-                    rules.Other.CheckCustomSpecialCharacters;
+                    rules.Other.CheckCustomSpecialCharacters ||
+                    rules.Other.CheckTinyFont ||
+                    rules.Other.CheckSensitiveTerms ||
+                    rules.Other.CheckTocFontName ||
+                    rules.Other.CheckTocFontSize;
 
         // Entity detection alone is enough to make the rule set valid for an audit.
         return basic || page || body || heading || table || image || other || rules.Entity.EnableEntityDetection;
