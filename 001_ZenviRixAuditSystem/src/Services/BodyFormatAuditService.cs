@@ -369,7 +369,7 @@ public static class BodyFormatAuditService
 
             // The raw lineRule attribute is read first. When it is absent, the typed enum name is
             // used, and "Auto" is the default when neither is set.
-            var lineRule = spacing.GetAttribute("lineRule", "http://schemas.openxmlformats.org/wordprocessingml/2006/main").Value ?? string.Empty;
+            var lineRule = spacing.GetAttributes().FirstOrDefault(attribute => attribute.LocalName == "lineRule" && attribute.NamespaceUri == "http://schemas.openxmlformats.org/wordprocessingml/2006/main").Value ?? string.Empty;
             if (string.IsNullOrWhiteSpace(lineRule))
             {
                 lineRule = spacing.LineRule?.Value.ToString() ?? "Auto";
