@@ -21,7 +21,7 @@ public sealed class ContactDetector
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex EmailRegex = new(
-        "(?<![A-Za-z0-9._%+\\-])(?<value>[A-Za-z0-9][A-Za-z0-9._%+\\-]{0,63}@[A-Za-z0-9-]+(?:\\.[A-Za-z0-9-]+)+)(?![A-Za-z0-9._%+\\-])",
+        "(?<![A-Za-z0-9._%+\\-])(?<value>[A-Za-z0-9][A-Za-z0-9._%+\\-]{0,63}@[A-Za-z0-9-]+(?:\\.[A-Za-z0-9-]+)+)(?![A-Za-z0-9_%+\\-]|\\.[A-Za-z0-9._%+\\-])",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex WebsiteRegex = new(
