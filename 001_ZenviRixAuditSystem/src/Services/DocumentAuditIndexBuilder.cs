@@ -1124,11 +1124,12 @@ public static class DocumentAuditIndexBuilder
     private static string GetOriginalText(OpenXmlElement element)
     {
         var builder = new System.Text.StringBuilder();
-        // The text here comes from all descendants, including unselected AlternateContent
-        // branches. It can therefore differ from the tokens counted during traversal.
+        // The text here comes from descendants in the selected AlternateContent branches only,
+        // matching the branches the traversal visits.
         foreach (var descendant in element.Descendants())
         {
-            if (TryGetTextToken(descendant, out var token, out _))
+            if (TryGetTextToken(descendant, out var token, out _) &&
+                IsInSelectedAlternateContentBranch(descendant))
             {
                 builder.Append(token);
             }
