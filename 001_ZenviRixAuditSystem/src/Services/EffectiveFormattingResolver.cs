@@ -513,7 +513,7 @@ public sealed class EffectiveFormattingResolver
             }
         }
         var numberingRun = new Run(runProperties, new Text(displayText));
-        var formatting = ResolveRunFormattingCore(numberingRun, paragraph, false, cancellationToken);
+        var formatting = ResolveRunFormattingCore(numberingRun, paragraph, true, cancellationToken);
         var results = new List<ResolvedVisibleCharacterFormatting>();
         var syntheticCursor = -displayText.Length;
         var previousBaseSlot = CharacterSlot.Ascii;
@@ -1529,8 +1529,8 @@ public sealed class EffectiveFormattingResolver
         }
         AddRunStyleSources(sources, run.RunProperties?.RunStyle?.Val?.Value, "字符样式");
         // The paragraph mark rPr is the first rPr child of pPr. Callers that resolve visible text
-        // pass false so that mark formatting does not leak into runs; only the boldRanges source
-        // lookup passes true.
+        // pass false so that mark formatting does not leak into runs; the boldRanges source
+        // lookup and the numbering label pass true.
         var paragraphRunProperties = includeParagraphMarkProperties
             ? paragraph?.ParagraphProperties?
                 .ChildElements
