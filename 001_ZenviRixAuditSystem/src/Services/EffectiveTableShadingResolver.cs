@@ -346,7 +346,7 @@ namespace ZenviRix.AuditSystem.Services
             // Banding skips the header and total rows, so the first body row is always band1. For
             // example, with firstRow on and 5 rows, rows 1..4 alternate band1, band2, band1,
             // band2; with lastRow also on, row 4 gets no band.
-            int firstBodyRow = firstRow ? 1 : 0;
+            int firstBodyRow = IsTableLookEnabled(table, "firstRow", true) ? 1 : 0;
             int lastBodyRowExclusive = rowCount - (lastRow ? 1 : 0);
             if (!IsTableLookEnabled(table, "noHBand") &&
                 rowIndex >= firstBodyRow && rowIndex < lastBodyRowExclusive)
@@ -356,7 +356,7 @@ namespace ZenviRix.AuditSystem.Services
                 yield return (rowIndex - firstBodyRow) % 2 == 0 ? "band1Horz" : "band2Horz";
             }
 
-            int firstBandColumn = firstColumn ? 1 : 0;
+            int firstBandColumn = IsTableLookEnabled(table, "firstColumn", true) ? 1 : 0;
             int lastBandColumnExclusive = columnCount - (lastColumn ? 1 : 0);
             if (!IsTableLookEnabled(table, "noVBand") &&
                 logicalColumn >= firstBandColumn && logicalColumn < lastBandColumnExclusive)
