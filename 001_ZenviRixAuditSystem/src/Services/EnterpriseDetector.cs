@@ -14,10 +14,11 @@ public sealed class EnterpriseDetector
     /// <summary>
     /// The regex requires at least two name characters before a suffix; alternation order lists
     /// longer suffixes first, but greedy matching of the name class means the match still ends at
-    /// the last suffix the text allows.
+    /// the last suffix the text allows. The name never takes 和, 与 or 及 right after 公司 or 集团,
+    /// so two names joined by a conjunction stay two matches.
     /// </summary>
     private static readonly Regex CompanyFullNameRegex = new(
-        @"[\p{IsCJKUnifiedIdeographs}A-Za-z0-9（）()·]{2,48}(?:有限责任公司|集团有限公司|工程有限公司|有限公司|建设集团|分公司)",
+        @"(?:(?!(?<=公司|集团)[和与及])[\p{IsCJKUnifiedIdeographs}A-Za-z0-9（）()·]){2,48}(?:有限责任公司|集团有限公司|工程有限公司|有限公司|建设集团|分公司)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
