@@ -413,7 +413,7 @@ public static class FormattingProhibitionAuditService
                 .Any(scope => scope.HasAnyRule);
         }
         var body = rules.Body.DisallowItalic || rules.Body.DisallowUnderline || rules.Body.DisallowBorder || rules.Body.DisallowShading || rules.Body.DisallowShadow;
-        var table = rules.Table.DisallowItalic || rules.Table.DisallowUnderline || rules.Table.DisallowBorder || rules.Table.DisallowShading || rules.Table.DisallowShadow;
+        var table = rules.Table.DisallowItalic || rules.Table.DisallowUnderline || rules.Table.DisallowBorder || rules.Table.DisallowShading || rules.Table.DisallowShadow || rules.Table.DisallowColoredText;
         // Legacy headings cover exactly six levels, indexes 0–5, and a level counts only when it
         // is enabled.
         var heading = Enumerable.Range(0, 6).Select(rules.Heading.GetLevel).Any(level => level.IsEnabled && (level.DisallowItalic || level.DisallowUnderline || level.DisallowBorder || level.DisallowShading || level.DisallowShadow));
