@@ -796,7 +796,11 @@ public static class HeadingFormatAuditService
             // The lineRule attribute is read as raw XML text first, so its literal spelling is
             // compared. The typed LineRule enum is used only when the raw attribute is empty, and
             // "Auto" is assumed when both are absent.
-            var rule = spacing.GetAttribute("lineRule", "http://schemas.openxmlformats.org/wordprocessingml/2006/main").Value ?? string.Empty;
+            var rule = spacing.GetAttributes()
+                .FirstOrDefault(attribute =>
+                    string.Equals(attribute.LocalName, "lineRule", StringComparison.Ordinal) &&
+                    string.Equals(attribute.NamespaceUri, "http://schemas.openxmlformats.org/wordprocessingml/2006/main", StringComparison.Ordinal))
+                .Value ?? string.Empty;
             if (string.IsNullOrWhiteSpace(rule))
             {
                 rule = spacing.LineRule?.Value.ToString() ?? "Auto";
