@@ -138,7 +138,7 @@ public static class ImageAuditService
         IDictionary<string, int> areaCounters,
         CancellationToken cancellationToken)
     {
-        foreach (Blip blip in root.Descendants<Blip>())
+        foreach (Blip blip in root.Descendants<Blip>().Where(static blip => !IsInCompatibilityFallback(blip)))
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -173,9 +173,9 @@ public static class ImageAuditService
         }
 
         // VML images are found by local name only, so any element named "imagedata" in any
-        // namespace is picked up.
+        // namespace is picked up unless it sits in a compatibility fallback.
         foreach (OpenXmlElement imageData in root.Descendants().Where(static element =>
-            string.Equals(element.LocalName, "imagedata", StringComparison.OrdinalIgnoreCase)))
+            string.Equals(element.LocalName, "imagedata", StringComparison.OrdinalIgnoreCase) && !IsInCompatibilityFallback(element)))
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -271,6 +271,14 @@ public static class ImageAuditService
         return element.Ancestors().FirstOrDefault(static ancestor => ancestor.LocalName is "inline" or "anchor" or "graphicFrame")
             ?? element.Parent
             ?? element;
+    }
+
+    /// <summary>
+    /// 判断元素是否位于兼容性内容的Fallback分支中，该分支重复Choice中的内容。
+    /// </summary>
+    private static bool IsInCompatibilityFallback(DrawingElement element)
+    {
+        return element.Ancestors().Any(static ancestor => ancestor is AlternateContentFallback);
     }
 
     /// <summary>
