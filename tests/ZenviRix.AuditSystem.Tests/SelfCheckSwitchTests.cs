@@ -182,8 +182,8 @@ public sealed class SelfCheckSwitchTests : IDisposable
     }
 
     /// <summary>
-    /// 123.docx as its checks describe it: every text sits in one table, 宋体 小四, except the
-    /// twenty characters the check expects to be found.
+    /// 123.docx as its checks describe it: body paragraphs and the one 表格 line in a table, 宋体
+    /// 小四, except the twenty characters the check expects to be found.
     /// </summary>
     private string CreateLocalCharacterDocument()
     {
@@ -202,7 +202,7 @@ public sealed class SelfCheckSwitchTests : IDisposable
             Line(Ok("在混凝土浇筑前温度控制在5"), TextRun("~", "黑体", "24"), Ok("25℃。")),
             Line(Ok("闸室施工按①②③"), TextRun("④", "黑体", "24"), TextRun("⑤", "宋体", "22"), TextRun("⑥", "Batang", "24"), TextRun("⑦", "Dotum", "24"), TextRun("⑧", "仿宋_GB2312", "24"), Ok("顺序进行。"))
         };
-        return CreateDocument("123.docx", new Table(rows.Select(row => new TableRow(new TableCell(row)))));
+        return CreateDocument("123.docx", rows.Select(row => row.InnerText.Contains("108m", StringComparison.Ordinal) ? new Table(new TableRow(new TableCell(row))) : (OpenXmlElement)row).ToArray());
     }
 
     private string CreateDocument(string name, params OpenXmlElement[] content)

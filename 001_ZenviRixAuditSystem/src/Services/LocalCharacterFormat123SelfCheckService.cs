@@ -405,7 +405,7 @@ public static class LocalCharacterFormat123SelfCheckService
         string text,
         int occurrence,
         string actual) =>
-        new(name, "TABLE_FONT_NAME", paragraphMarker, text, occurrence, actual, true);
+        new(name, name.StartsWith("表格", StringComparison.Ordinal) ? "TABLE_FONT_NAME" : "BODY_FONT_NAME", paragraphMarker, text, occurrence, actual, true);
 
     /// <summary>
     /// Builds a size expectation; IsFont false makes its comparison case-insensitive text equality.
@@ -416,7 +416,7 @@ public static class LocalCharacterFormat123SelfCheckService
         string text,
         int occurrence,
         string actual) =>
-        new(name, "TABLE_FONT_SIZE", paragraphMarker, text, occurrence, actual, false);
+        new(name, name.StartsWith("表格", StringComparison.Ordinal) ? "TABLE_FONT_SIZE" : "BODY_FONT_SIZE", paragraphMarker, text, occurrence, actual, false);
 
     /// <summary>
     /// Occurrence is the zero-based index of Text within the paragraph containing ParagraphMarker,
