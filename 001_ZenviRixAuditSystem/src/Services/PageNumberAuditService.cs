@@ -203,8 +203,8 @@ public static class PageNumberAuditService
             // are gathered. "PAGE" is matched as a substring, so NUMPAGES and PAGEREF are excluded
             // explicitly, but any other code containing PAGE (for example SECTIONPAGES) still
             // counts.
-            var codes = paragraph.Descendants<FieldCode>().Select(code => code.Text ?? string.Empty)
-                .Concat(paragraph.Descendants<SimpleField>().Select(field => field.Instruction?.Value ?? string.Empty))
+            var codes = paragraph.Descendants<FieldCode>().Where(code => code.Ancestors<Paragraph>().FirstOrDefault() == paragraph).Select(code => code.Text ?? string.Empty)
+                .Concat(paragraph.Descendants<SimpleField>().Where(field => field.Ancestors<Paragraph>().FirstOrDefault() == paragraph).Select(field => field.Instruction?.Value ?? string.Empty))
                 .Where(code => code.Contains("PAGE", StringComparison.OrdinalIgnoreCase)
                     && !code.Contains("NUMPAGES", StringComparison.OrdinalIgnoreCase)
                     && !code.Contains("PAGEREF", StringComparison.OrdinalIgnoreCase))
