@@ -28,7 +28,7 @@ public sealed class PersonDetector
     /// flush against the title is not caught here.
     /// </summary>
     private static readonly Regex NameBeforeRoleRegex = new(
-        "(?<name>[\\p{IsCJKUnifiedIdeographs}]{2,3})(?:\\s|　)+(?:项目负责人|项目经理|技术负责人|联系人|负责人)",
+        "(?<![\\p{IsCJKUnifiedIdeographs}])(?<name>[\\p{IsCJKUnifiedIdeographs}]{2,3})(?:\\s|　)+(?:项目负责人|项目经理|技术负责人|联系人|负责人)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly string[] NameLabels =
