@@ -55,6 +55,11 @@ public static class RuntimeBuildInfoService
     /// </summary>
     public static string HashPath(string path)
     {
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            return "NOT_FOUND";
+        }
+
         var normalized = Path.GetFullPath(path ?? string.Empty).TrimEnd(
             Path.DirectorySeparatorChar,
             Path.AltDirectorySeparatorChar).ToUpperInvariant();
