@@ -183,10 +183,10 @@ public static class StructuralAndMetadataAuditService
         {
             return;
         }
-        // Notes with negative ids are dropped so that only real notes count; an id with no value
-        // is treated as -1 and dropped too.
-        var footnotes = mainPart.FootnotesPart?.Footnotes?.Elements<Footnote>().Where(note => (note.Id?.Value ?? -1) >= 0).ToList() ?? [];
-        var endnotes = mainPart.EndnotesPart?.Endnotes?.Elements<Endnote>().Where(note => (note.Id?.Value ?? -1) >= 0).ToList() ?? [];
+        // Notes with negative ids or a non-normal type (separators) are dropped so that only real
+        // notes count; an id with no value is treated as -1 and dropped too.
+        var footnotes = mainPart.FootnotesPart?.Footnotes?.Elements<Footnote>().Where(note => (note.Id?.Value ?? -1) >= 0 && (note.Type is null || note.Type.Value == FootnoteEndnoteValues.Normal)).ToList() ?? [];
+        var endnotes = mainPart.EndnotesPart?.Endnotes?.Elements<Endnote>().Where(note => (note.Id?.Value ?? -1) >= 0 && (note.Type is null || note.Type.Value == FootnoteEndnoteValues.Normal)).ToList() ?? [];
         cancellationToken.ThrowIfCancellationRequested();
         if (footnotes.Count > 0)
         {
