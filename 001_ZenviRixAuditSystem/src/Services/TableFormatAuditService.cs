@@ -964,7 +964,7 @@ public static class TableFormatAuditService
             // The raw lineRule attribute is read first and the typed LineRule property is used
             // only when the attribute is blank. Either way the text compared below is "Exact",
             // "AtLeast" or something treated as Auto.
-            var rule = spacing.GetAttribute("lineRule", "http://schemas.openxmlformats.org/wordprocessingml/2006/main").Value
+            var rule = spacing.GetAttributes().FirstOrDefault(attribute => attribute.LocalName == "lineRule" && attribute.NamespaceUri == "http://schemas.openxmlformats.org/wordprocessingml/2006/main").Value
                         ?? string.Empty;
             if (string.IsNullOrWhiteSpace(rule))
             {
@@ -1274,7 +1274,7 @@ public static class TableFormatAuditService
 
         // A CantSplit element with no val, or any val other than 0, false or off, keeps the row
         // from splitting.
-        var value = cantSplit.GetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main").Value ?? string.Empty;
+        var value = cantSplit.GetAttributes().FirstOrDefault(attribute => attribute.LocalName == "val" && attribute.NamespaceUri == "http://schemas.openxmlformats.org/wordprocessingml/2006/main").Value ?? string.Empty;
         return value is not ("0" or "false" or "off");
     }
 
