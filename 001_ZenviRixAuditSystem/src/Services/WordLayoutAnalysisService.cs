@@ -574,9 +574,9 @@ public static class WordLayoutAnalysisService
             // The paragraph is mapped to the page it starts on before its own breaks are counted,
             // so a paragraph containing a break is assigned the earlier page.
             paragraphPageMap[paragraph] = currentPage;
-            currentPage += paragraph.Descendants<LastRenderedPageBreak>().Count();
-            currentPage += paragraph.Descendants<Break>()
-                .Count(item => item.Type?.Value == BreakValues.Page);
+            currentPage += Math.Max(
+                paragraph.Descendants<LastRenderedPageBreak>().Count(),
+                paragraph.Descendants<Break>().Count(item => item.Type?.Value == BreakValues.Page));
         }
 
         foreach (var issue in issues.Where(item => item.PageNumber is null))
