@@ -303,7 +303,7 @@ public partial class IssueSummaryView : UserControl
 
         // Category and severity match case-insensitively. An empty selection passes every row.
         if (!string.IsNullOrWhiteSpace(_selectedCategory) &&
-            !string.Equals(row.Category, _selectedCategory, StringComparison.OrdinalIgnoreCase))
+            !string.Equals(string.IsNullOrWhiteSpace(row.Category) ? "其他问题" : row.Category, _selectedCategory, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
