@@ -487,6 +487,7 @@ public partial class RuleSettingsView : UserControl
         {
             _ruleProfiles.LoadProfile(summary);
             _workflow.SetFeedback(_ruleProfiles.StatusMessage);
+            SelectCurrentProfileInComboBox();
             UpdateProfileStatus();
         }
         catch (Exception ex)
