@@ -658,10 +658,10 @@ public sealed class EntityDetectionService : IDisposable
     }
 
     private static readonly Regex CompanyRegex = new(
-        @"[\p{IsCJKUnifiedIdeographs}A-Za-z0-9（）()·]{2,48}(?:有限责任公司|股份有限公司|集团有限公司|有限公司|建设集团|建工集团|工程公司|设计院|研究院|监理公司)",
+        @"(?:(?!(?<=公司|集团|院)[和与及])[\p{IsCJKUnifiedIdeographs}A-Za-z0-9（）()·]){2,48}(?:有限责任公司|股份有限公司|集团有限公司|有限公司|建设集团|建工集团|工程公司|设计院|研究院|监理公司)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex CompanyShortRegex = new(
-        @"[\p{IsCJKUnifiedIdeographs}A-Za-z0-9（）()·]{2,18}(?:建工集团|建设集团|设计院|研究院|监理公司)",
+        @"(?:(?!(?<=公司|集团|院)[和与及])[\p{IsCJKUnifiedIdeographs}A-Za-z0-9（）()·]){2,18}(?:建工集团|建设集团|设计院|研究院|监理公司)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex OrganizationRegex = new(
         @"[\p{IsCJKUnifiedIdeographs}A-Za-z0-9（）()·]{2,40}(?:建设部|交通运输部|委员会|管理局|管理中心|事业单位)",
