@@ -694,7 +694,7 @@ public sealed class EntityDetectionService : IDisposable
         @"(?<![0-9A-Z])(?:\+?86[- ]?)?(?:1[3-9]\d(?:[- ]?\d){8}|0\d{2,3}[- ]?\d{7,8})(?![0-9A-Z])",
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     private static readonly Regex EmailRegex = new(
-        @"(?<![\w.])[A-Z0-9._%+\-]+@[A-Z0-9.\-]+\.[A-Z]{2,}(?![\w.])",
+        @"(?<![\w.])[A-Z0-9._%+\-]+@[A-Z0-9.\-]+\.[A-Z]{2,}(?!\w|\.[\w.])",
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     private static readonly Regex WebsiteRegex = new(
         @"(?<![\w])(?:https?://|www\.)[A-Z0-9\-._~:/?#\[\]@!$&'()*+,;=%]+",
