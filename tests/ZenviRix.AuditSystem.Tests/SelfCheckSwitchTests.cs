@@ -168,7 +168,7 @@ public sealed class SelfCheckSwitchTests : IDisposable
     [Fact]
     public async Task AuditWithEntityDetection_FindsCompanyAndPersonName()
     {
-        var document = CreateDocument("audit-entities.docx", TextParagraph("建设单位：贵州某某建设有限公司"), TextParagraph("项目经理：张三"), TextParagraph("身份证号：110101199003077571"));
+        var document = CreateDocument("audit-entities.docx", TextParagraph("建设单位：贵州某某建设有限公司"), TextParagraph("项目经理：张三"), TextParagraph("身份证号：110101199003077571"), TextParagraph("合作单位：安徽恒远建设有限公司和江苏华泰工程有限公司"), TextParagraph("联系邮箱：zhangsan@example.com."));
         var rules = new AuditRuleSet();
         rules.Entity.EnableEntityDetection = true;
 
@@ -179,6 +179,9 @@ public sealed class SelfCheckSwitchTests : IDisposable
         // "证号" inside "身份证号" is no certificate label: the number stays the masked ID card.
         Assert.Contains(result.Issues, issue => issue.RuleId == "IDENTITY_ID_CARD" && issue.Actual == "110************71");
         Assert.DoesNotContain(result.Issues, issue => issue.RuleId == "IDENTITY_CERTIFICATE_NUMBER");
+        // Two names joined by 和 stay two companies, and a full stop does not hide the address.
+        Assert.Contains(result.Issues, issue => issue.RuleId == "IDENTITY_COMPANY_FULL_NAME" && issue.Actual == "江苏华泰工程有限公司");
+        Assert.Contains(result.Issues, issue => issue.RuleId == "IDENTITY_EMAIL_ADDRESS" && issue.Actual == "zhangsan@example.com");
     }
 
     /// <summary>
