@@ -168,7 +168,7 @@ public sealed class SelfCheckSwitchTests : IDisposable
     [Fact]
     public async Task AuditWithEntityDetection_FindsCompanyAndPersonName()
     {
-        var document = CreateDocument("audit-entities.docx", TextParagraph("建设单位：贵州某某建设有限公司"), TextParagraph("项目经理：张三"), TextParagraph("身份证号：110101199003077571"));
+        var document = CreateDocument("audit-entities.docx", TextParagraph("建设单位：贵州某某建设有限公司"), TextParagraph("项目经理：张三"), TextParagraph("身份证号：110101199003077571"), TextParagraph("合作单位：安徽恒远建设有限公司和江苏华泰工程有限公司"), TextParagraph("联系邮箱：zhangsan@example.com."));
         var rules = new AuditRuleSet();
         rules.Entity.EnableEntityDetection = true;
 
@@ -179,11 +179,14 @@ public sealed class SelfCheckSwitchTests : IDisposable
         // "证号" inside "身份证号" is no certificate label: the number stays the masked ID card.
         Assert.Contains(result.Issues, issue => issue.RuleId == "IDENTITY_ID_CARD" && issue.Actual == "110************71");
         Assert.DoesNotContain(result.Issues, issue => issue.RuleId == "IDENTITY_CERTIFICATE_NUMBER");
+        // Two names joined by 和 stay two companies, and a full stop does not hide the address.
+        Assert.Contains(result.Issues, issue => issue.RuleId == "IDENTITY_COMPANY_FULL_NAME" && issue.Actual == "江苏华泰工程有限公司");
+        Assert.Contains(result.Issues, issue => issue.RuleId == "IDENTITY_EMAIL_ADDRESS" && issue.Actual == "zhangsan@example.com");
     }
 
     /// <summary>
-    /// 123.docx as its checks describe it: every text sits in one table, 宋体 小四, except the
-    /// twenty characters the check expects to be found.
+    /// 123.docx as its checks describe it: body paragraphs and the one 表格 line in a table, 宋体
+    /// 小四, except the twenty characters the check expects to be found.
     /// </summary>
     private string CreateLocalCharacterDocument()
     {
@@ -202,7 +205,7 @@ public sealed class SelfCheckSwitchTests : IDisposable
             Line(Ok("在混凝土浇筑前温度控制在5"), TextRun("~", "黑体", "24"), Ok("25℃。")),
             Line(Ok("闸室施工按①②③"), TextRun("④", "黑体", "24"), TextRun("⑤", "宋体", "22"), TextRun("⑥", "Batang", "24"), TextRun("⑦", "Dotum", "24"), TextRun("⑧", "仿宋_GB2312", "24"), Ok("顺序进行。"))
         };
-        return CreateDocument("123.docx", new Table(rows.Select(row => new TableRow(new TableCell(row)))));
+        return CreateDocument("123.docx", rows.Select(row => row.InnerText.Contains("108m", StringComparison.Ordinal) ? new Table(new TableRow(new TableCell(row))) : (OpenXmlElement)row).ToArray());
     }
 
     private string CreateDocument(string name, params OpenXmlElement[] content)
