@@ -1,4 +1,4 @@
-// Stands in for the vendor licence server that UnifiedLicenseGate (003_ZenviRixUnifiedLicense)
+// Stands in for the vendor licence server that UnifiedLicenseGate (ZenviRix.UnifiedLicense)
 // posts to at ApiBase + "verify.php" / "activate.php". Every request is refused the way the real
 // server refuses an unknown code: HTTP 200 with ok=false and message "not_found", which the gate
 // shows as "授权码不存在。". It grants nothing.

@@ -44,7 +44,7 @@ public class RuleSectionBindingTests
         var missing = new List<string>();
         foreach (var (view, paths) in PathsByView)
         {
-            var xaml = XDocument.Load(Path.Combine(root.FullName, "001_ZenviRixAuditSystem", "src", "Views", "RuleSections", view + ".xaml"));
+            var xaml = XDocument.Load(Path.Combine(root.FullName, "ZenviRix.AuditSystem", "Views", "RuleSections", view + ".xaml"));
             var bound = xaml.Descendants().Attributes()
                 .Select(attribute => Regex.Match(attribute.Value, @"^\{Binding\s+(?:Path=)?([\w.]+)"))
                 .Where(match => match.Success)

@@ -132,7 +132,7 @@ public sealed class SelfCheckSwitchTests : IDisposable
         var workingDirectory = Environment.CurrentDirectory;
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "ZenviRix.sln"))) root = root.Parent!;
-        Environment.CurrentDirectory = Path.Combine(root.FullName, "001_ZenviRixAuditSystem", "src");
+        Environment.CurrentDirectory = Path.Combine(root.FullName, "ZenviRix.AuditSystem");
         RegressionTestResult result;
         try
         {
