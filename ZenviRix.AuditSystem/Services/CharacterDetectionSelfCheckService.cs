@@ -187,7 +187,7 @@ public static class CharacterDetectionSelfCheckService
                 var bodyElement = bodyMainPart.Document!.Body!;
                 // The rules expect Arial, 四号 and black. The "123" run is Courier New, 10.5 pt and
                 // red, so it must raise font, size and colour issues (checks 59 and 70–72).
-                BodyFormatAuditService.Audit(bodyMainPart, bodyElement, new BodyRuleSettings { CheckFontName = true, FontName = "Arial", CheckFontSize = true, FontSize = "四号", CheckFontColor = true, FontColor = "黑色" }, bodyResult, CancellationToken.None, DocumentAuditIndexBuilder.Build(bodyDocument, CancellationToken.None), false, (HeadingRuleSettings?)null);
+                BodyFormatAuditService.Audit(bodyMainPart, bodyElement, new BodyRuleSettings { CheckFontName = true, FontName = "Arial", CheckFontSize = true, FontSize = "四号", CheckFontColor = true, FontColor = "黑色" }, bodyResult, CancellationToken.None, DocumentAuditIndexBuilder.Build(bodyDocument, CancellationToken.None), false, null);
             }
             Check("59. 数字字号异常进入正文审核", bodyResult.Issues.Any(issue => issue.RuleId == "BODY_FONT_SIZE" && issue.HighlightText.Contains("123", StringComparison.Ordinal)));
             var signatures = new List<string>();

@@ -285,7 +285,7 @@ public sealed class EffectiveFormattingResolver
         // Ties in character count keep the first-seen value, because OrderByDescending is a stable
         // sort.
         var primaryBold = runs.Count == 0
-            ? (bool?)null
+            ? null
             : runs.GroupBy(item => item.Formatting.Bold)
                 .OrderByDescending(group => group.Sum(item => item.Text.Length))
                 .Select(group => (bool?)group.Key).First();

@@ -13,7 +13,7 @@ public static class EngineeringUnitFormattingService
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     private static readonly HashSet<int> ScriptDigits = new() { 0x00B2, 0x00B3, 0x00B9, 0x2070, 0x2074, 0x2075, 0x2076, 0x2077, 0x2078, 0x2079, 0x2080, 0x2081, 0x2082, 0x2083, 0x2084, 0x2085, 0x2086, 0x2087, 0x2088, 0x2089 };
 
-    public static IReadOnlyList<EngineeringUnitTextRange> FindRanges(string text) => UnitRegex.Matches(text ?? string.Empty).Cast<Match>().Select(match => new EngineeringUnitTextRange(match.Index, match.Length, match.Value)).ToArray();
+    public static IReadOnlyList<EngineeringUnitTextRange> FindRanges(string text) => UnitRegex.Matches(text ?? string.Empty).Select(match => new EngineeringUnitTextRange(match.Index, match.Length, match.Value)).ToArray();
 
     public static IReadOnlyList<ResolvedVisibleCharacterFormatting> ApplyAdjacentFontInheritance(string paragraphText, IReadOnlyList<ResolvedVisibleCharacterFormatting> characters)
     {

@@ -38,7 +38,7 @@ public static class OtherRequirementAuditService
         // Remembered so that only the issues added by this call are passed to the locator at the
         // end. Issues already in the result are left untouched.
         var startIssueCount = result.Issues.Count;
-        var styles = (mainPart.StyleDefinitionsPart as StyleDefinitionsPart)?.Styles;
+        var styles = mainPart.StyleDefinitionsPart?.Styles;
         // The returned value is discarded. The call is made only for its effect before the checks
         // below run.
         _ = EffectiveFormattingResolver.GetOrCreate(mainPart);

@@ -1114,7 +1114,7 @@ public static class TableFormatAuditService
             .FirstOrDefault(element => element.LocalName.Equals("jc", StringComparison.OrdinalIgnoreCase) &&
                                        element.NamespaceUri.Equals("http://schemas.openxmlformats.org/wordprocessingml/2006/main", StringComparison.OrdinalIgnoreCase))
             ?.GetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main").Value
-                    ?? (table.TableProperties?.GetFirstChild<TableJustification>() as TableJustification)?.Val?.Value.ToString()
+                    ?? table.TableProperties?.GetFirstChild<TableJustification>()?.Val?.Value.ToString()
                     ?? string.Empty;
         if (string.IsNullOrWhiteSpace(value))
         {

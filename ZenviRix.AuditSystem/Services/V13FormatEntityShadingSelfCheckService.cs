@@ -680,7 +680,7 @@ public static class V13FormatEntityShadingSelfCheckService
         params (string Name, string Value)[] lookAttributes)
     {
         return StyledTable(marker, styleId, lookAttributes,
-            directCellShading: (Shading?)null);
+            directCellShading: null);
     }
 
     private static Table StyledTable(string marker, string styleId,
