@@ -179,7 +179,7 @@ public sealed class HeadingClassificationService
         var current = styleId;
         // The seen set stops basedOn cycles and the depth cap of 32 bounds long chains; a missing
         // style ends the walk.
-        for (var depth = 0; depth < 32 && !string.IsNullOrWhiteSpace(current) && seen.Add(current); depth++)
+        for (var depth = 0; depth < EffectiveFormattingResolver.MaximumStyleInheritanceDepth && !string.IsNullOrWhiteSpace(current) && seen.Add(current); depth++)
         {
             var style = FindStyle(current);
             if (style == null) yield break;

@@ -81,7 +81,7 @@ public static class PageNumberAuditService
             if (EffectiveFormattingResolver.TryGetFontSizePoints(settings.PageNumberFontSize, out var expectedPoints))
             {
                 var wrongSizes = occurrences
-                    .Where(item => !item.FontSize.HasValue || Math.Abs(item.FontSize.Value - expectedPoints) > 0.05)
+                    .Where(item => !item.FontSize.HasValue || Math.Abs(item.FontSize.Value - expectedPoints) > EffectiveFormattingResolver.FontSizeTolerance)
                     .ToList();
                 if (wrongSizes.Count > 0)
                 {
@@ -579,7 +579,7 @@ public static class PageNumberAuditService
         // "11磅".
         foreach (var item in names)
         {
-            if (Math.Abs(points.Value - item.Key) <= 0.05)
+            if (Math.Abs(points.Value - item.Key) <= EffectiveFormattingResolver.FontSizeTolerance)
             {
                 return item.Value;
             }

@@ -15,7 +15,7 @@ public sealed class RuleProfileMigrationResult
     /// <summary>
     /// Defaults to the schema version a migration produces.
     /// </summary>
-    public string TargetSchemaVersion { get; init; } = "3.0";
+    public string TargetSchemaVersion { get; init; } = RuleProfileMigrationService.CurrentSchemaVersion;
 
     public string MigratedJson { get; init; } = string.Empty;
 

@@ -19,8 +19,8 @@ public sealed class RuleProfileDocument
     /// A stored value is overwritten by Save and Export with the service's SchemaVersion, so this
     /// default only matters for documents that are never saved.
     /// </summary>
-    public string SchemaVersion { get; set; } = "3.0";
-    public string ApplicationVersion { get; set; } = "0.13.0";
+    public string SchemaVersion { get; set; } = RuleProfileMigrationService.CurrentSchemaVersion;
+    public string ApplicationVersion { get; set; } = RuleProfileMigrationService.CurrentApplicationVersion;
     /// <summary>
     /// A new document gets a fresh identifier; ValidateDocument rejects Guid.Empty, so a file
     /// carrying an all-zero id cannot load.
@@ -176,7 +176,7 @@ public static class RuleProfileService
     {
         ArgumentNullException.ThrowIfNull(document);
         document.SchemaVersion = SchemaVersion;
-        document.ApplicationVersion = "0.13.0";
+        document.ApplicationVersion = RuleProfileMigrationService.CurrentApplicationVersion;
         // Save and Export run the same validation steps; if one changes, the other should match.
         var validation = AuditRuleValidationService.ValidateForPersistence(document.Rules);
         if (!validation.IsValid)
@@ -212,7 +212,7 @@ public static class RuleProfileService
     {
         ArgumentNullException.ThrowIfNull(document);
         document.SchemaVersion = SchemaVersion;
-        document.ApplicationVersion = "0.13.0";
+        document.ApplicationVersion = RuleProfileMigrationService.CurrentApplicationVersion;
         var validation = AuditRuleValidationService.ValidateForPersistence(document.Rules);
         if (!validation.IsValid)
         {

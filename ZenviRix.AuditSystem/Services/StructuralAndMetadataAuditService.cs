@@ -423,7 +423,7 @@ public static class StructuralAndMetadataAuditService
                     var actualSize = ResolveFontSize(run, tocParagraph, styles);
                     // A size that cannot be resolved also counts as a mismatch. The 0.05 pt
                     // tolerance covers half-point storage, so 10.5 matches "五号".
-                    if (!actualSize.HasValue || Math.Abs(actualSize.Value - expectedSize) > 0.05)
+                    if (!actualSize.HasValue || Math.Abs(actualSize.Value - expectedSize) > EffectiveFormattingResolver.FontSizeTolerance)
                     {
                         var actualText = EffectiveFormattingResolver.FormatFontSize(actualSize);
                         AddIssue(result, AuditIssueSeverity.Format, "目录", $"目录第{tocParagraphIndex}段", $"要求目录字号为{settings.TocFontSize}，当前为{actualText}。", settings.TocFontSize, actualText, MakePreview(paragraphText), "DocumentParagraph", GetGlobalParagraphIndex(body, tocParagraph), anchorText: paragraphText, highlightText: runText);

@@ -363,8 +363,8 @@ public sealed class RuleProfileViewModel : ObservableObject
     {
         return new RuleProfileDocument
         {
-            SchemaVersion = "3.0",
-            ApplicationVersion = "0.13.0",
+            SchemaVersion = RuleProfileMigrationService.CurrentSchemaVersion,
+            ApplicationVersion = RuleProfileMigrationService.CurrentApplicationVersion,
             ProfileId = CurrentProfileId,
             ProfileName = CurrentProfileName,
             CreatedAt = _createdAt,
