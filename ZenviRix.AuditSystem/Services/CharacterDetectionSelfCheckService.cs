@@ -10,7 +10,7 @@ using Vml = DocumentFormat.OpenXml.Vml;
 namespace ZenviRix.AuditSystem.Services;
 
 /// <summary>
-/// 第2步字符检测专项自检。示例、字符串和临时文件均在执行时生成，且不改动原始Word正文。
+/// 字符检测专项自检。示例、字符串和临时文件均在执行时生成，且不改动原始Word正文。
 /// </summary>
 public static class CharacterDetectionSelfCheckService
 {

@@ -5,7 +5,7 @@ using ZenviRix.AuditSystem.Models;
 namespace ZenviRix.AuditSystem.Services;
 
 /// <summary>
-/// 企业身份检测器。第一阶段实现企业全称、统一社会信用代码和注册地址。
+/// 企业身份检测器。检测企业全称、统一社会信用代码和注册地址。
 ///
 /// 设计边界：
 /// 1. 企业全称是高召回候选，精确规则由 EnterpriseDetector 统一提供；这里再过滤泛化简称。
