@@ -26,7 +26,7 @@ using AdjustValueList = DocumentFormat.OpenXml.Drawing.AdjustValueList;
 using ShapeTypeValues = DocumentFormat.OpenXml.Drawing.ShapeTypeValues;
 using Shape = DocumentFormat.OpenXml.Vml.Shape;
 using TextBox = DocumentFormat.OpenXml.Vml.TextBox;
-using PresentationText = DocumentFormat.OpenXml.Wordprocessing.Text;
+using WordText = DocumentFormat.OpenXml.Wordprocessing.Text;
 
 namespace ZenviRix.AuditSystem.Services;
 
@@ -487,7 +487,7 @@ public static class AuditRegressionTestService
         var formattingParagraph = new Paragraph(
             new Run(
                 new RunProperties(new Italic()),
-                new PresentationText("测试斜体")),
+                new WordText("测试斜体")),
             new Run(
                 new RunProperties(
                     new Underline { Val = UnderlineValues.Single },
@@ -496,7 +496,7 @@ public static class AuditRegressionTestService
                     new Shading { Fill = "FFFF00" },
                     new Shadow(),
                     new Vanish()),
-                new PresentationText("测试单位下划线边框底纹阴影隐藏文字")));
+                new WordText("测试单位下划线边框底纹阴影隐藏文字")));
         // The second run stacks underline, a red border, yellow shading, shadow and hidden text,
         // and its text contains the sensitive term "测试单位". FontSize counts half-points, so "8" is
         // 4 pt.
@@ -511,7 +511,7 @@ public static class AuditRegressionTestService
         {
             body.Append(new Paragraph(
                 new Run(
-                    new PresentationText("分页测试" + index.ToString()),
+                    new WordText("分页测试" + index.ToString()),
                     new Break { Type = BreakValues.Page })));
         }
 
@@ -532,7 +532,7 @@ public static class AuditRegressionTestService
         // An AUTHOR field is kept on purpose; the field-code check passes only if it is not
         // reported.
         var field = new SimpleField { Instruction = " AUTHOR " };
-        field.Append(new Run(new PresentationText("作者域")));
+        field.Append(new Run(new WordText("作者域")));
         body.Append(new Paragraph(field));
         var footerPart = mainPart.AddNewPart<FooterPart>();
         // PAGE is placed in the footer using Calibri, while the rules ask for header placement and
@@ -540,7 +540,7 @@ public static class AuditRegressionTestService
         footerPart.Footer = new Footer(
             new Paragraph(
                 new SimpleField(
-                    new Run(new RunProperties(new RunFonts { Ascii = "Calibri", HighAnsi = "Calibri" }), new PresentationText("1")))
+                    new Run(new RunProperties(new RunFonts { Ascii = "Calibri", HighAnsi = "Calibri" }), new WordText("1")))
                 { Instruction = " PAGE " }));
         // The footer part is only used if the section's FooterReference carries this relationship
         // id.
@@ -663,18 +663,18 @@ public static class AuditRegressionTestService
         var footnotesPart = mainPart.AddNewPart<FootnotesPart>();
         footnotesPart.Footnotes = new Footnotes(
             new Footnote(
-                new Paragraph(new Run(new PresentationText("Synthetic footnote")))) { Id = 1 });
+                new Paragraph(new Run(new WordText("Synthetic footnote")))) { Id = 1 });
         var endnotesPart = mainPart.AddNewPart<EndnotesPart>();
         endnotesPart.Endnotes = new Endnotes(
             new Endnote(
-                new Paragraph(new Run(new PresentationText("Synthetic endnote")))) { Id = 1 });
+                new Paragraph(new Run(new WordText("Synthetic endnote")))) { Id = 1 });
 
         body.Append(new Paragraph(
             new Run(
-                new PresentationText("脚注引用"),
+                new WordText("脚注引用"),
                 new FootnoteReference { Id = 1 }),
             new Run(
-                new PresentationText("尾注引用"),
+                new WordText("尾注引用"),
                 new EndnoteReference { Id = 1 })));
         footnotesPart.Footnotes.Save();
         endnotesPart.Endnotes.Save();
@@ -687,7 +687,7 @@ public static class AuditRegressionTestService
     private static void AppendTextBox(Body body)
     {
         var textbox = new TextBoxContent(
-            new Paragraph(new Run(new PresentationText("Synthetic text box"))));
+            new Paragraph(new Run(new WordText("Synthetic text box"))));
         var shape = new Shape(new TextBox(textbox))
         {
             Id = "SyntheticTextBox",
@@ -702,7 +702,7 @@ public static class AuditRegressionTestService
     /// </summary>
     private static Paragraph CreateParagraph(string text)
     {
-        return new Paragraph(new Run(new PresentationText(text)
+        return new Paragraph(new Run(new WordText(text)
         {
             Space = SpaceProcessingModeValues.Preserve
         }));

@@ -4,7 +4,6 @@ using ZenviRix.AuditSystem.Models;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using MainWordprocessingDocumentPart = DocumentFormat.OpenXml.Packaging.MainDocumentPart;
 
 namespace ZenviRix.AuditSystem.Services;
 
@@ -91,7 +90,7 @@ public static class DocumentAuditIndexBuilder
 
     private sealed class IndexBuildState
     {
-        private readonly MainWordprocessingDocumentPart _mainPart;
+        private readonly MainDocumentPart _mainPart;
         private readonly CancellationToken _cancellationToken;
         private readonly Styles? _styles;
         private int _globalOrder;
@@ -103,7 +102,7 @@ public static class DocumentAuditIndexBuilder
             new(ReferenceComparer<OpenXmlElement>.Instance);
 
         public IndexBuildState(
-            MainWordprocessingDocumentPart mainPart,
+            MainDocumentPart mainPart,
             CancellationToken cancellationToken)
         {
             _mainPart = mainPart;

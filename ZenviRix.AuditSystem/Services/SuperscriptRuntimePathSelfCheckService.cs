@@ -3,8 +3,8 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using ZenviRix.AuditSystem.Audit;
 using ZenviRix.AuditSystem.Models;
-using BodyX = DocumentFormat.OpenXml.Wordprocessing.Body;
-using StyleXml = DocumentFormat.OpenXml.Wordprocessing.Style;
+using WordBody = DocumentFormat.OpenXml.Wordprocessing.Body;
+using WordStyle = DocumentFormat.OpenXml.Wordprocessing.Style;
 
 namespace ZenviRix.AuditSystem.Services;
 
@@ -103,10 +103,10 @@ public static class SuperscriptRuntimePathSelfCheckService
         StyleDefinitionsPart stylesPart = main.AddNewPart<StyleDefinitionsPart>();
         stylesPart.Styles = new Styles(
             new DocDefaults(new RunPropertiesDefault(new RunPropertiesBaseStyle(Fonts("Times New Roman"), new FontSize { Val = "24" }))),
-            new StyleXml(new StyleName { Val = "Normal" }, new StyleRunProperties(Fonts("宋体"))) { Type = StyleValues.Paragraph, StyleId = "Normal", Default = true },
-            new StyleXml(new StyleName { Val = "heading 1" }, new BasedOn { Val = "Normal" }, new StyleParagraphProperties(new OutlineLevel { Val = 0 }), new StyleRunProperties(Fonts("宋体"))) { Type = StyleValues.Paragraph, StyleId = "Heading1" });
+            new WordStyle(new StyleName { Val = "Normal" }, new StyleRunProperties(Fonts("宋体"))) { Type = StyleValues.Paragraph, StyleId = "Normal", Default = true },
+            new WordStyle(new StyleName { Val = "heading 1" }, new BasedOn { Val = "Normal" }, new StyleParagraphProperties(new OutlineLevel { Val = 0 }), new StyleRunProperties(Fonts("宋体"))) { Type = StyleValues.Paragraph, StyleId = "Heading1" });
         stylesPart.Styles.Save();
-        BodyX body = new();
+        WordBody body = new();
         body.Append(UnitParagraph("BODY_M2:", "m", "²", false, "Normal"));
         body.Append(UnitParagraph("HEADING_M3:", "m", "³", false, "Heading1"));
         Table table = new(
