@@ -60,7 +60,7 @@ public static class RuntimeBuildInfoService
             return "NOT_FOUND";
         }
 
-        var normalized = Path.GetFullPath(path ?? string.Empty).TrimEnd(
+        var normalized = Path.GetFullPath(path).TrimEnd(
             Path.DirectorySeparatorChar,
             Path.AltDirectorySeparatorChar).ToUpperInvariant();
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalized)));
