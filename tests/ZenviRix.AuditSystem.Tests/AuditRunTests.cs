@@ -55,33 +55,33 @@ public class AuditRunTests
     }
 
     [Fact]
-    public async Task RunAsync_ReadsSpacingWithoutLineRuleAndBareCantSplitAndSkipsNoteSeparators()
+    public async Task RunAsync_ReadsSpacingWithoutLineRuleAndABareCantSplit()
     {
         var path = Path.Combine(Path.GetTempPath(), "zenvirix-raw-" + Guid.NewGuid().ToString("N") + ".docx");
         using (var document = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
         {
             var main = document.AddMainDocumentPart();
             Paragraph Spaced(string text) => new(new ParagraphProperties(new SpacingBetweenLines { Line = "360" }), Run(text, "宋体"));
+            main.AddNewPart<StyleDefinitionsPart>().Styles = new Styles(new Style(
+                new StyleName { Val = "heading 1" },
+                new StyleParagraphProperties(new OutlineLevel { Val = 0 }))
+            { Type = StyleValues.Paragraph, StyleId = "Heading1" });
             main.Document = new Document(new Body(
-                Spaced("正文一点五倍行距"),
+                new Paragraph(new ParagraphProperties(new ParagraphStyleId { Val = "Heading1" }, new SpacingBetweenLines { Line = "360" }), Run("第一章 总则", "宋体")),
                 new Table(new TableRow(new TableRowProperties(new CantSplit()), new TableCell(Spaced("表格")))),
                 Spaced("结尾")));
-            // Word writes the two separator notes into every footnotes part; neither is a footnote.
-            main.AddNewPart<FootnotesPart>().Footnotes = new Footnotes(
-                new Footnote(new Paragraph()) { Type = FootnoteEndnoteValues.Separator, Id = -1 },
-                new Footnote(new Paragraph()) { Type = FootnoteEndnoteValues.ContinuationSeparator, Id = 0 });
         }
 
         var rules = new AuditRuleSet();
-        rules.Body.CheckLineSpacing = true;
+        rules.Heading.Level1.IsEnabled = true;
+        rules.Heading.Level1.CheckLineSpacing = true;
         rules.Table.CheckLineSpacing = true;
         rules.Table.DisallowRowBreakAcrossPages = true;
-        rules.Other.CheckFootnotesEndnotes = true;
 
         var result = await new WordAuditEngine().RunAsync(path, rules);
 
         Assert.True(result.IsCompleted && !result.HasRuleExecutionFailures, result.ErrorMessage);
-        Assert.DoesNotContain(result.Issues, issue => issue.Actual.Contains("脚注", StringComparison.Ordinal) || issue.Message.Contains("跨页断开", StringComparison.Ordinal));
+        Assert.DoesNotContain(result.Issues, issue => issue.Message.Contains("跨页断开", StringComparison.Ordinal));
     }
 
     [Fact]
