@@ -18,16 +18,18 @@ public class AuditRunTests
         var path = Path.Combine(directory, "sample.docx");
         using var document = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document);
         var main = document.AddMainDocumentPart();
-        main.AddNewPart<StyleDefinitionsPart>().Styles = new Styles(new Style(
-            new StyleName { Val = "heading 1" },
-            new StyleParagraphProperties(new OutlineLevel { Val = 0 }))
-        { Type = StyleValues.Paragraph, StyleId = "Heading1" });
+        main.AddNewPart<StyleDefinitionsPart>().Styles = HeadingStyles();
         main.Document = new Document(new Body(
             new Paragraph(new ParagraphProperties(new ParagraphStyleId { Val = "Heading1" }), Run("第一章 总则", "黑体")),
             new Paragraph(Run("正文宋体", "宋体"), Run("黑体字", "黑体"), Run("结尾", "宋体")),
             new Table(new TableRow(new TableCell(new Paragraph(Run("面积100m", "宋体"), Run("²", "Calibri")))))));
         return path;
     }
+
+    private static Styles HeadingStyles() => new(new Style(
+        new StyleName { Val = "heading 1" },
+        new StyleParagraphProperties(new OutlineLevel { Val = 0 }))
+    { Type = StyleValues.Paragraph, StyleId = "Heading1" });
 
     private static Run Run(string text, string font) => new(
         new RunProperties(new RunFonts { Ascii = font, HighAnsi = font, EastAsia = font }),
@@ -62,10 +64,7 @@ public class AuditRunTests
         {
             var main = document.AddMainDocumentPart();
             Paragraph Spaced(string text) => new(new ParagraphProperties(new SpacingBetweenLines { Line = "360" }), Run(text, "宋体"));
-            main.AddNewPart<StyleDefinitionsPart>().Styles = new Styles(new Style(
-                new StyleName { Val = "heading 1" },
-                new StyleParagraphProperties(new OutlineLevel { Val = 0 }))
-            { Type = StyleValues.Paragraph, StyleId = "Heading1" });
+            main.AddNewPart<StyleDefinitionsPart>().Styles = HeadingStyles();
             main.Document = new Document(new Body(
                 new Paragraph(new ParagraphProperties(new ParagraphStyleId { Val = "Heading1" }, new SpacingBetweenLines { Line = "360" }), Run("第一章 总则", "宋体")),
                 new Table(new TableRow(new TableRowProperties(new CantSplit()), new TableCell(Spaced("表格")))),
