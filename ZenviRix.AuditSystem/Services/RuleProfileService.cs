@@ -81,7 +81,7 @@ public static class RuleProfileService
         PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate
     };
 
-    private const string SchemaVersion = "3.0";
+    private const string SchemaVersion = RuleProfileMigrationService.CurrentSchemaVersion;
 
     /// <summary>
     /// The "N" format gives 32 hex digits without hyphens, so the file name is derived only from
